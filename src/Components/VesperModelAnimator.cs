@@ -394,7 +394,7 @@ public class VesperModelAnimator : MonoBehaviour
             _prevLocalVelocity = vector2;
             // The head lags opposite to acceleration, capped at 0.14. Below, a spring (stiffness
             // 150, damping 14) chases that target.
-            Vector3 vector6 = Vector3.ClampMagnitude((0f - vector5) * 0.012f, 0.14f);
+            Vector3 vector6 = Vector3.ClampMagnitude((-vector5) * 0.012f, 0.14f);
             _headVelocity += ((vector6 - _headOffset) * 150f - _headVelocity * 14f) * deltaTime;
             _headOffset += _headVelocity * deltaTime;
             _headOffset = Vector3.ClampMagnitude(_headOffset, 0.18f);
@@ -512,7 +512,7 @@ public class VesperModelAnimator : MonoBehaviour
                 Quaternion quaternion3 = Quaternion.AngleAxis(_orbitAngle, Vector3.up);
                 Vector3 localPosition2 = quaternion3 * vector11;
                 Vector3 vector12 = quaternion3 * lhs;
-                Quaternion quaternion4 = Quaternion.AngleAxis(Mathf.Lerp(Mathf.Lerp(6f + num5 * 1.5f, Mathf.Lerp(2f, -10f, _sprint), _moving), _airSplay, _air) + -14f * num2, Vector3.Cross(0f - vector12, Vector3.up));
+                Quaternion quaternion4 = Quaternion.AngleAxis(Mathf.Lerp(Mathf.Lerp(6f + num5 * 1.5f, Mathf.Lerp(2f, -10f, _sprint), _moving), _airSplay, _air) + -14f * num2, Vector3.Cross(-vector12, Vector3.up));
                 // Legs are offset by 2π/3 (120 degrees), so the three legs step in turn.
                 float num7 = _walkPhase + (float)j * 2.0943952f;
                 float num8 = Mathf.Sin(num7);

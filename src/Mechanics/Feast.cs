@@ -13,6 +13,25 @@ namespace VesperMod.Mechanics
     {
         internal static ItemDef Item;
 
+        /// <summary>
+        /// The item carries the stacks and the stat hook turns them into max health, as
+        /// FractalAffinity does for its buff.
+        /// </summary>
+        internal static void Init()
+        {
+            Item = ScriptableObject.CreateInstance<ItemDef>();
+            Item.name = "VesperFeast";
+            Item.nameToken = "VESPER_ITEM_FEAST_NAME";
+            Item.pickupToken = "VESPER_ITEM_FEAST_PICKUP";
+            Item.descriptionToken = "VESPER_ITEM_FEAST_DESC";
+            Item.pickupIconSprite = Assets.VesperIcons.Feast;
+            // No tier keeps it out of every drop pool: stacks come only from FORCEFEED kills.
+            Item.tier = ItemTier.NoTier;
+            ContentAddition.AddItemDef(Item);
+
+            RecalculateStatsAPI.GetStatCoefficients += OnGetStatCoefficients;
+        }
+
         internal static int Count(CharacterBody body)
         {
             if (!body || !body.inventory || !Item)
