@@ -98,6 +98,9 @@ namespace UnityEngine
             Engine.ActivationChanged(this, was);
         }
 
+        /// <summary>An active object by name.</summary>
+        public static GameObject Find(string name) => Engine.Objects.FirstOrDefault(o => !o.destroyed && o.activeInHierarchy && o.name == name);
+
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
