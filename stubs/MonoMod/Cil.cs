@@ -1,9 +1,7 @@
 // Stand-in for MonoMod's IL hooks (MonoMod.Cil, IL.RoR2): subscribing a manipulator runs it over
 // the IL of the stand-in's own method, read with Mono.Cecil, and the cursor really finds and
-// inserts instructions there. The patched body is kept on the context; it is not run in place of
-// the method.
+// inserts instructions there. The patched body is not run in place of the method.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
@@ -12,9 +10,6 @@ namespace MonoMod.Cil
 {
     public class ILContext
     {
-        /// <summary>Every context a hook has manipulated.</summary>
-        public static readonly List<ILContext> Applied = new List<ILContext>();
-
         public ILContext(MethodDefinition method)
         {
             Method = method;
@@ -31,7 +26,6 @@ namespace MonoMod.Cil
             var module = ModuleDefinition.ReadModule(type.Assembly.Location);
             var context = new ILContext(module.GetType(type.FullName).Methods.First(m => m.Name == methodName));
             manipulator(context);
-            Applied.Add(context);
         }
     }
 

@@ -215,7 +215,7 @@ namespace RoR2
             var attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             var amount = damageInfo.damage * (damageInfo.crit ? attackerBody ? attackerBody.critMultiplier : 2f : 1f);
             health = Math.Max(0f, health - amount);
-            var report = new DamageReport(damageInfo, this, amount);
+            var report = new DamageReport(damageInfo, this);
             GlobalEventManager.ServerDamageDealt(report);
             if (!alive)
             {

@@ -28,17 +28,15 @@ namespace RoR2
 
     public class DamageReport
     {
-        internal DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
+        internal DamageReport(DamageInfo damageInfo, HealthComponent victim)
         {
             this.damageInfo = damageInfo;
             this.victim = victim;
-            this.damageDealt = damageDealt;
             attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
         }
 
         public DamageInfo damageInfo { get; }
         public HealthComponent victim { get; }
-        public float damageDealt { get; }
         public CharacterBody attackerBody { get; }
         public CharacterBody victimBody => victim ? victim.body : null;
         public CharacterMaster victimMaster => victimBody ? victimBody.master : null;

@@ -94,7 +94,7 @@ namespace RoR2
         public SkillDef skillDef { get; private set; }
         public SkillDef.BaseSkillInstanceData skillInstanceData { get; private set; }
         public int stock { get; private set; }
-        public int maxStock => skillDef ? skillDef.baseMaxStock : 0;
+        private int maxStock => skillDef ? skillDef.baseMaxStock : 0;
 
         internal EntityStateMachine stateMachine =>
             skillDef ? EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName) : null;

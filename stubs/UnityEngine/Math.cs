@@ -65,8 +65,6 @@ namespace UnityEngine
         public static Vector3 ClampMagnitude(Vector3 v, float max) =>
             v.sqrMagnitude > max * max ? v.normalized * max : v;
 
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-
         /// <summary>Component-wise product, for scales.</summary>
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 
