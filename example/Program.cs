@@ -131,6 +131,18 @@ Host.Step();
 Console.WriteLine($"Fractal Affinity with one void item: damage {vesper.damage:0.00}, crit {vesper.crit:0}%, " +
                   $"crit damage x{vesper.critMultiplier:0.00}; max health {vesper.maxHealth:0.0} with {playerMaster.inventory.GetItemCountPermanent(feast)} Feast stacks");
 
+// Void fog: VESPER and a commando ally stand in it for 1 s
+var allyMaster = Object.Instantiate(monsterMaster).GetComponent<CharacterMaster>();
+allyMaster.teamIndex = TeamIndex.Player;
+var ally = allyMaster.SpawnBody(new Vector3(-20f, 0.91f, 0f), Quaternion.identity);
+var fog = new GameObject("VoidFog").AddComponent<FogDamageController>();
+fog.dangerBuffDef = RoR2Content.Buffs.VoidFogMild;
+var (vesperBefore, allyBefore) = (vesper.healthComponent.health, ally.healthComponent.health);
+Host.Step(50);
+Object.Destroy(fog.gameObject);
+Console.WriteLine($"In void fog for 1 s: VESPER health {vesperBefore:0.0} -> {vesper.healthComponent.health:0.0}, " +
+                  $"commando ally health {allyBefore:0.0} -> {ally.healthComponent.health:0.0}");
+
 // Death: a monster stands beside VESPER as it dies
 var bystander = SpawnMonster(vesper.transform.position + new Vector3(3f, 0f, 0f));
 vesper.healthComponent.Suicide(null, null, default);

@@ -1,15 +1,35 @@
 // Stand-in for MonoMod's IL hooks (MonoMod.Cil, IL.RoR2): subscribing a manipulator runs it over
-// the IL of the stand-in's own method, read with Mono.Cecil, and the cursor really finds and
-// inserts instructions there. The patched body is not run in place of the method.
+// the IL of the stand-in's own method, read with Mono.Cecil, where the cursor really finds and
+// inserts instructions. The patched body is then emitted as a DynamicMethod, which the hooked
+// method's caller runs in its place.
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using OpCode = Mono.Cecil.Cil.OpCode;
+using OpCodes = Mono.Cecil.Cil.OpCodes;
+using OperandType = System.Reflection.Emit.OperandType;
+using EmitOpCodes = System.Reflection.Emit.OpCodes;
 
 namespace MonoMod.Cil
 {
     public class ILContext
     {
+        private static readonly Dictionary<(Type, string), ILContext> Hooked = new Dictionary<(Type, string), ILContext>();
+        private static readonly List<Delegate> Kept = new List<Delegate>();
+
+        // Cecil and Reflection.Emit give each opcode the same value.
+        private static readonly Dictionary<short, System.Reflection.Emit.OpCode> Emitted = typeof(EmitOpCodes)
+            .GetFields(BindingFlags.Public | BindingFlags.Static)
+            .Select(f => (System.Reflection.Emit.OpCode)f.GetValue(null))
+            .ToDictionary(o => o.Value);
+
+        private readonly Dictionary<Instruction, Delegate> _delegates = new Dictionary<Instruction, Delegate>();
+        private DynamicMethod _patched;
+
         public ILContext(MethodDefinition method)
         {
             Method = method;
@@ -20,12 +40,125 @@ namespace MonoMod.Cil
         public MethodDefinition Method { get; }
         public Mono.Collections.Generic.Collection<Instruction> Instrs => Method.Body.Instructions;
 
-        /// <summary>Reads the method from its assembly's file and runs the manipulator over it.</summary>
+        /// <summary>
+        /// Runs the manipulator over the method's IL, read from its assembly's file once (later
+        /// hooks patch the patched body), and emits the result.
+        /// </summary>
         internal static void Hook(Type type, string methodName, Manipulator manipulator)
         {
-            var module = ModuleDefinition.ReadModule(type.Assembly.Location);
-            var context = new ILContext(module.GetType(type.FullName).Methods.First(m => m.Name == methodName));
+            if (!Hooked.TryGetValue((type, methodName), out var context))
+            {
+                var module = ModuleDefinition.ReadModule(type.Assembly.Location);
+                context = new ILContext(module.GetType(type.FullName).Methods.First(m => m.Name == methodName));
+                Hooked[(type, methodName)] = context;
+            }
             manipulator(context);
+            context._patched = context.Emit(type.GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic |
+                                                                       BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly));
+        }
+
+        /// <summary>Runs the hooked method's patched body, if a hook is installed; false if not.</summary>
+        internal static bool RunPatched(object instance, string methodName, params object[] args)
+        {
+            if (!Hooked.TryGetValue((instance.GetType(), methodName), out var context))
+            {
+                return false;
+            }
+            context._patched.Invoke(null, args.Prepend(instance).ToArray());
+            return true;
+        }
+
+        internal void Keep(Instruction call, Delegate callback) => _delegates[call] = callback;
+
+        public static Delegate KeptAt(int index) => Kept[index];
+
+        private DynamicMethod Emit(MethodInfo original)
+        {
+            var types = original.GetParameters().Select(p => p.ParameterType);
+            var method = new DynamicMethod(original.Name, original.ReturnType,
+                (original.IsStatic ? types : types.Prepend(original.DeclaringType)).ToArray(), original.DeclaringType, true);
+            var il = method.GetILGenerator();
+            foreach (var local in original.GetMethodBody().LocalVariables)
+            {
+                il.DeclareLocal(local.LocalType);
+            }
+            // The operands read from the file resolve through the loaded module by their token.
+            var module = original.Module;
+            var labels = Instrs.ToDictionary(i => i, i => il.DefineLabel());
+            foreach (var instr in Instrs)
+            {
+                il.MarkLabel(labels[instr]);
+                var opcode = Emitted[instr.OpCode.Value];
+                var token = (instr.Operand as MemberReference)?.MetadataToken.ToInt32() ?? 0;
+                switch (instr.Operand)
+                {
+                    case null:
+                        il.Emit(opcode);
+                        break;
+                    case Instruction target:
+                        // Inserted instructions can push a short branch out of its reach.
+                        il.Emit(opcode.OperandType == OperandType.ShortInlineBrTarget
+                            ? Emitted.Values.First(o => o.Name == opcode.Name.Replace(".s", ""))
+                            : opcode, labels[target]);
+                        break;
+                    case VariableDefinition local when opcode.OperandType == OperandType.ShortInlineVar:
+                        il.Emit(opcode, (byte)local.Index);
+                        break;
+                    case VariableDefinition local:
+                        il.Emit(opcode, (short)local.Index);
+                        break;
+                    case MethodReference _ when _delegates.TryGetValue(instr, out var callback):
+                        il.Emit(EmitOpCodes.Call, Invoker(callback));
+                        break;
+                    case MethodReference _ when module.ResolveMethod(token) is ConstructorInfo constructor:
+                        il.Emit(opcode, constructor);
+                        break;
+                    case MethodReference _:
+                        il.Emit(opcode, (MethodInfo)module.ResolveMethod(token));
+                        break;
+                    case FieldReference _:
+                        il.Emit(opcode, module.ResolveField(token));
+                        break;
+                    case TypeReference _:
+                        il.Emit(opcode, module.ResolveType(token));
+                        break;
+                    case sbyte value:
+                        il.Emit(opcode, value);
+                        break;
+                    case int value:
+                        il.Emit(opcode, value);
+                        break;
+                    case float value:
+                        il.Emit(opcode, value);
+                        break;
+                    default:
+                        throw new NotSupportedException($"{instr.OpCode} {instr.Operand}");
+                }
+            }
+            return method;
+        }
+
+        /// <summary>
+        /// A static method that takes the delegate's arguments off the stack and runs its Invoke
+        /// on the kept instance.
+        /// </summary>
+        private static DynamicMethod Invoker(Delegate callback)
+        {
+            Kept.Add(callback);
+            var invoke = callback.GetType().GetMethod("Invoke");
+            var types = invoke.GetParameters().Select(p => p.ParameterType).ToArray();
+            var method = new DynamicMethod("Invoke", invoke.ReturnType, types, typeof(ILContext), true);
+            var il = method.GetILGenerator();
+            il.Emit(EmitOpCodes.Ldc_I4, Kept.Count - 1);
+            il.Emit(EmitOpCodes.Call, typeof(ILContext).GetMethod(nameof(KeptAt)));
+            il.Emit(EmitOpCodes.Castclass, callback.GetType());
+            for (short k = 0; k < types.Length; k++)
+            {
+                il.Emit(EmitOpCodes.Ldarg, k);
+            }
+            il.Emit(EmitOpCodes.Callvirt, invoke);
+            il.Emit(EmitOpCodes.Ret);
+            return method;
         }
     }
 
@@ -78,9 +211,13 @@ namespace MonoMod.Cil
             Insert(isLocal ? Instruction.Create(opcode, _context.Method.Body.Variables[value]) : Instruction.Create(opcode, value));
         }
 
-        /// <summary>A call to the delegate's Invoke, which takes the values on the stack.</summary>
-        public void EmitDelegate<T>(T callback) where T : Delegate =>
-            Insert(Instruction.Create(OpCodes.Call, _context.Method.Module.ImportReference(typeof(T).GetMethod("Invoke"))));
+        /// <summary>A call to the delegate's Invoke on this instance, which takes the values on the stack.</summary>
+        public void EmitDelegate<T>(T callback) where T : Delegate
+        {
+            var call = Instruction.Create(OpCodes.Call, _context.Method.Module.ImportReference(typeof(T).GetMethod("Invoke")));
+            _context.Keep(call, callback);
+            Insert(call);
+        }
 
         private void Insert(Instruction instruction)
         {

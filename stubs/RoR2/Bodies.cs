@@ -253,8 +253,8 @@ namespace RoR2
             return team ? team.teamIndex : TeamIndex.None;
         }
 
-        internal static IEnumerable<TeamComponent> GetTeamMembers(TeamIndex team) =>
-            Engine.All<TeamComponent>().Where(t => t.teamIndex == team);
+        internal static TeamComponent[] GetTeamMembers(TeamIndex team) =>
+            Engine.All<TeamComponent>().Where(t => t.teamIndex == team).ToArray();
     }
 
     public enum TeamIndex

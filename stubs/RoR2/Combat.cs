@@ -373,24 +373,35 @@ namespace RoR2
     {
         public BuffDef dangerBuffDef;
         public TeamIndex teamIndex = TeamIndex.Player;
+        public float healthFractionPerSecond = 0.05f;
 
         private void FixedUpdate()
         {
-            EvaluateTeam(teamIndex);
+            // An installed IL hook's patched body runs in place of the method's own.
+            if (!MonoMod.Cil.ILContext.RunPatched(this, nameof(EvaluateTeam), teamIndex))
+            {
+                EvaluateTeam(teamIndex);
+            }
         }
 
         /// <summary>
-        /// The fog reaches every living member of the team; each is marked with the danger buff.
-        /// IL.RoR2.FogDamageController hooks this method's IL.
+        /// The fog reaches every living member of the team: each is marked with the danger buff
+        /// and loses its share of max health for the step. IL.RoR2.FogDamageController hooks this
+        /// method's IL.
         /// </summary>
         private void EvaluateTeam(TeamIndex team)
         {
             foreach (var member in TeamComponent.GetTeamMembers(team))
             {
                 CharacterBody body = member.body;
-                if (body)
+                if (body && body.healthComponent.alive)
                 {
                     body.AddTimedBuff(dangerBuffDef, 1f);
+                    body.healthComponent.TakeDamage(new DamageInfo
+                    {
+                        damage = healthFractionPerSecond * body.maxHealth * Time.fixedDeltaTime,
+                        position = body.corePosition
+                    });
                 }
             }
         }

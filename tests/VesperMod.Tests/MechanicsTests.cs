@@ -72,13 +72,16 @@ namespace VesperMod.Tests
             Assert.Equal(2.02f, vesper.critMultiplier, 4);
             Assert.Equal(2, vesper.GetBuffCount(FractalAffinity.Buff));
 
-            Assert.True(FractalAffinity.FogHookInstalled);
+            var commando = Game.SpawnMonster(new Vector3(5f, 0f, 0f), TeamIndex.Player);
             var fog = new GameObject("Fog").AddComponent<FogDamageController>();
             fog.dangerBuffDef = RoR2Content.Buffs.VoidFogMild;
-            Assert.True(FractalAffinity.IsImmune(fog, vesper));
+            Host.Step(50);
+            Assert.Equal(vesper.maxHealth, vesper.healthComponent.health);
+            Assert.True(commando.healthComponent.health < commando.maxHealth);
             using (Game.Setting(VesperConfig.AffinityFogImmunity, false))
             {
-                Assert.False(FractalAffinity.IsImmune(fog, vesper));
+                Host.Step(50);
+                Assert.True(vesper.healthComponent.health < vesper.maxHealth);
             }
             Object.DestroyImmediate(fog.gameObject);
         }
