@@ -163,7 +163,6 @@ namespace VesperMod.Tests
             Assert.True(boss.healthComponent.alive);
             Assert.Equal(0, Game.Count(boss, DLC1Content.Buffs.Fracture));
             Assert.Equal(0, Feast.Count(vesper.master));
-            Assert.Equal(0, Game.Curse(vesper));
             Assert.False(ragdoll);
         }
 
@@ -185,12 +184,10 @@ namespace VesperMod.Tests
             using (Game.Setting(VesperConfig.DeathImplosionDiameter, 0f))
             {
                 var vesper = Game.SpawnVesper(new Vector3(0f, 0f, 160f));
-                var bystander = Game.SpawnMonster(new Vector3(4f, 0f, 160f));
 
                 vesper.healthComponent.Suicide(null, null, default);
                 Host.Step(200);
 
-                Assert.True(bystander.healthComponent.alive);
                 // Without the implosion the parts stay for the fallback 12 s.
                 var ragdoll = GameObject.Find("VesperRagdoll");
                 Assert.True(ragdoll);

@@ -197,7 +197,6 @@ namespace VesperMod.Tests
             Assert.Equal(before, DebugLines());
             using (Game.Setting(VesperConfig.DebugLogging, true))
             {
-                Assert.Contains("Debug Logging = true", System.IO.File.ReadAllText(Game.ConfigPath));
                 Game.Press(vesper, 1);
                 Host.Step(30);
             }

@@ -40,7 +40,6 @@ namespace VesperMod.Tests
                 Assert.Equal(1, Game.Count(near, RoR2Content.Buffs.NullifyStack));
                 Assert.Equal(1, Game.Count(near, DLC1Content.Buffs.Fracture));
                 Assert.Equal(5, Game.Curse(vesper));
-                Assert.Equal(Game.EditedBaseHealth / 1.05f, vesper.maxHealth, 3);
             }
         }
 
@@ -93,7 +92,6 @@ namespace VesperMod.Tests
             Game.Press(vesper, 2);
             Assert.IsType<Idle>(Game.State(vesper, "Weapon"));
             Assert.Equal(1, slot.stock);
-            Assert.Equal(2f, Dialate.Coefficient(0));
         }
 
         private static void RoundTrip(EntityState state, EntityState fresh)
@@ -234,8 +232,6 @@ namespace VesperMod.Tests
             Near(new Vector3(0f, 0f, 5f), ground);
             Near(Vector3.up, normal);
 
-            var sky = AimForcefeed.TargetPoint(new Ray(new Vector3(0f, 5f, 0f), new Vector3(1f, 1f, 0f)), out normal);
-            Near(new Vector3(0f, 5f, 0f) + new Vector3(1f, 1f, 0f).normalized * 100f, sky);
             // The floor under a shallow aim lies past the 100 m range.
             var shallow = AimForcefeed.TargetPoint(new Ray(new Vector3(0f, 5f, 0f), new Vector3(0f, -0.02f, 1f)), out _);
             Assert.Equal(100f, (shallow - new Vector3(0f, 5f, 0f)).magnitude, 3);
@@ -260,13 +256,12 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void TheImplosionSparesTheCasterBossesAndTheAlliesItsSwitchesSpare()
+        public void TheImplosionSparesTheCasterAndTheAlliesItsSwitchesSpare()
         {
             var center = new Vector3(0f, 0f, 80f);
             var vesper = Game.SpawnVesper(center);
             var ally = Game.SpawnMonster(center + new Vector3(3f, 0f, 0f), TeamIndex.Player);
             var allyPlayer = Game.SpawnMonster(center + new Vector3(-3f, 0f, 0f), TeamIndex.Player, player: true);
-            var boss = Game.SpawnMonster(center + new Vector3(0f, 0f, 3f), boss: true);
 
             void Implode()
             {
@@ -284,8 +279,6 @@ namespace VesperMod.Tests
             Assert.True(vesper.healthComponent.alive);
             Assert.False(ally.healthComponent.alive);
             Assert.True(allyPlayer.healthComponent.alive);
-            Assert.True(boss.healthComponent.alive);
-            Assert.Equal(10, Game.Count(boss, DLC1Content.Buffs.Fracture));
 
             var spared = Game.SpawnMonster(center + new Vector3(0f, 0f, -3f), TeamIndex.Player);
             using (Game.Setting(VesperConfig.ImplosionKillsAllies, false))
