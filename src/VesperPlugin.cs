@@ -74,6 +74,7 @@ namespace VesperMod
             }
 
             Log.Info("V.E.S.P.E.R " + Version + " loaded.");
+            Log.Info("Supplied icons applied: " + VesperIcons.SuppliedLoaded + ".");
         }
     }
 }
