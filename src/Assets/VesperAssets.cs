@@ -56,7 +56,7 @@ namespace VesperMod.Assets
             MatVoidGlow = CreateVoidGlow(GlowScroll);
             // Null without the chest material, so MenuVariant returns null for the fallback black
             // as well.
-            MatVoidMenu = VoidChestSource ? CreateVoidSparkle(VoidChestSource, "matVesperVoidCradleMenu", SparkleEmission, SparkleColor, SparkleScroll, SparkleDepth) : null;
+            MatVoidMenu = VoidChestSource ? CreateVoidSparkle(VoidChestSource, "matVesperVoidCradleMenu", MenuSparkle, SparkleColor, SparkleScroll, SparkleDepth) : null;
             // Tint 0.4 scales the pink rgb to (0.688, 0.288, 0.72) and leaves alpha at 2.
             MatVoidGlowMenu = CreateVoidGlow(GlowScroll, "matVesperVoidGlowMenu", MenuGlow);
         }

@@ -64,8 +64,8 @@ public class VesperRagdoll : MonoBehaviour
                 Vector3 vector2 = item.position - vector;
                 vector2.y = 0f;
                 // A part at the centre has no outward direction, so a random horizontal one is
-                // used instead.
-                Vector3 normalized = (((vector2.sqrMagnitude > 0.0001f) ? vector2.normalized : ((Vector3)UnityEngine.Random.insideUnitCircle.normalized)));
+                // used instead: the circle lies in XY, and turning it 90° about X lays it in XZ.
+                Vector3 normalized = (((vector2.sqrMagnitude > 0.0001f) ? vector2.normalized : (Quaternion.Euler(90f, 0f, 0f) * (Vector3)UnityEngine.Random.insideUnitCircle.normalized)));
                 rigidbody.AddForce(normalized * UnityEngine.Random.Range(1.5f, 3f) + Vector3.up * UnityEngine.Random.Range(1f, 2.5f), ForceMode.VelocityChange);
                 rigidbody.AddTorque(UnityEngine.Random.onUnitSphere * UnityEngine.Random.Range(2f, 6f), ForceMode.VelocityChange);
                 vesperRagdoll.Bodies.Add(rigidbody);

@@ -23,7 +23,8 @@ namespace VesperMod.States
             // The death sound plays where she stands.
             PointSoundManager.EmitSoundLocal("Play_minorConstruct_death", cachedModelTransform.position);
 
-            // With the implosion enabled, the break waits for its grow time.
+            // The break is at once; the loose parts last until the implosion detonates, or the
+            // fallback 12 s without it.
             var implosionDelay = VesperConfig.DeathImplosionDiameter.Value > 0f
                 ? 1f + VesperConfig.DeathImplosionGrowTime.Value
                 : 12f;
