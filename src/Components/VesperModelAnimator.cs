@@ -157,14 +157,14 @@ public class VesperModelAnimator : MonoBehaviour
     {
         // Null arrays count as zero length, so every per-leg, per-ring and per-neck loop below
         // simply skips.
-        int num = ((legs != null) ? legs.Length : 0);
-        _legRestPos = new Vector3[num];
-        _legRestRot = new Quaternion[num];
-        _legTip = new Vector3[num];
-        _legGround = new float[num];
-        _legLifted = new bool[num];
+        int legCount = legs != null ? legs.Length : 0;
+        _legRestPos = new Vector3[legCount];
+        _legRestRot = new Quaternion[legCount];
+        _legTip = new Vector3[legCount];
+        _legGround = new float[legCount];
+        _legLifted = new bool[legCount];
         _footsteps = GetComponent<VesperFootsteps>();
-        for (int i = 0; i < num; i++)
+        for (int i = 0; i < legCount; i++)
         {
             _legRestPos[i] = legs[i].localPosition;
             _legRestRot[i] = legs[i].localRotation;
@@ -172,29 +172,29 @@ public class VesperModelAnimator : MonoBehaviour
             // positions are taken from it.
             _legTip[i] = LowestPoint(legs[i]);
         }
-        int num2 = ((legRings != null) ? legRings.Length : 0);
-        _legRingRestPos = new Vector3[num2];
-        _legRingRestRot = new Quaternion[num2];
-        for (int j = 0; j < num2; j++)
+        int ringCount = legRings != null ? legRings.Length : 0;
+        _legRingRestPos = new Vector3[ringCount];
+        _legRingRestRot = new Quaternion[ringCount];
+        for (int j = 0; j < ringCount; j++)
         {
             _legRingRestPos[j] = legRings[j].localPosition;
             _legRingRestRot[j] = legRings[j].localRotation;
         }
-        int num3 = ((neckRings != null) ? neckRings.Length : 0);
-        _neckRestPos = new Vector3[num3];
-        _neckRestRot = new Quaternion[num3];
+        int neckCount = neckRings != null ? neckRings.Length : 0;
+        _neckRestPos = new Vector3[neckCount];
+        _neckRestRot = new Quaternion[neckCount];
         _neckCenter = Vector3.zero;
-        for (int k = 0; k < num3; k++)
+        for (int k = 0; k < neckCount; k++)
         {
             _neckRestPos[k] = neckRings[k].localPosition;
             _neckRestRot[k] = neckRings[k].localRotation;
             // Running average of the neck ring rest positions; the tunnel pose arranges legs
             // around this centre.
-            _neckCenter += _neckRestPos[k] / num3;
+            _neckCenter += _neckRestPos[k] / neckCount;
         }
-        _headRestPos = (head ? head.localPosition : Vector3.zero);
-        _headRestScale = (head ? head.localScale : Vector3.one);
-        _lastPos = base.transform.position;
+        _headRestPos = head ? head.localPosition : Vector3.zero;
+        _headRestScale = head ? head.localScale : Vector3.one;
+        _lastPos = transform.position;
         if (!displayMode)
         {
             _body = GetComponentInParent<CharacterBody>();
@@ -214,57 +214,55 @@ public class VesperModelAnimator : MonoBehaviour
         {
             return 9f;
         }
-        float num = 18f;
+        float angle = 18f;
         for (int i = 0; i < legs.Length; i++)
         {
-            if ((bool)legs[i] && (bool)legRings[i])
+            if (legs[i] && legRings[i])
             {
-                MeshFilter component = legRings[i].GetComponent<MeshFilter>();
-                float num2 = ((component != null && component.sharedMesh != null) ? component.sharedMesh.bounds.extents.x : 0.21f);
+                MeshFilter ringMesh = legRings[i].GetComponent<MeshFilter>();
+                float ringExtent = ringMesh != null && ringMesh.sharedMesh != null ? ringMesh.sharedMesh.bounds.extents.x : 0.21f;
                 // Clearance needed: ring diameter plus a 0.05 margin, divided by sqrt(3). With the
                 // 0.21 fallback extent this gives (0.42 + 0.05) / 1.732, about 0.27.
-                float num3 = (2f * num2 + 0.05f) / Mathf.Sqrt(3f);
-                Vector3 localPosition = legs[i].localPosition;
-                float magnitude = new Vector2(localPosition.x, localPosition.z).magnitude;
-                float magnitude2 = legRings[i].localPosition.magnitude;
+                float clearance = (2f * ringExtent + 0.05f) / Mathf.Sqrt(3f);
+                Vector3 legPos = legs[i].localPosition;
+                float legDistance = new Vector2(legPos.x, legPos.z).magnitude;
+                float ringDistance = legRings[i].localPosition.magnitude;
                 // Clamped to 0..1 so Asin stays defined; the Max keeps a ring sitting at the
                 // origin from dividing by zero.
-                float num4 = Mathf.Clamp01((magnitude - num3) / Mathf.Max(magnitude2, 0.01f));
-                // 57.29578 converts radians to degrees. The smallest angle across all legs wins.
-                num = Mathf.Min(num, Mathf.Asin(num4) * 57.29578f);
+                float sine = Mathf.Clamp01((legDistance - clearance) / Mathf.Max(ringDistance, 0.01f));
+                // The smallest angle across all legs wins.
+                angle = Mathf.Min(angle, Mathf.Asin(sine) * Mathf.Rad2Deg);
             }
         }
-        return Mathf.Clamp(num, 3f, 18f);
+        return Mathf.Clamp(angle, 3f, 18f);
     }
 
     private static Vector3 LowestPoint(Transform pivot)
     {
         Vector3 result = Vector3.zero;
-        float num = float.MaxValue;
-        MeshFilter[] componentsInChildren = pivot.GetComponentsInChildren<MeshFilter>(includeInactive: true);
-        foreach (MeshFilter meshFilter in componentsInChildren)
+        float lowest = float.MaxValue;
+        foreach (MeshFilter meshFilter in pivot.GetComponentsInChildren<MeshFilter>(includeInactive: true))
         {
             // Only a mesh parented directly to the pivot counts, and ring meshes are skipped; the
             // first match ends the search.
-            if (!(meshFilter.sharedMesh == null) && !(meshFilter.transform.parent != pivot) && !meshFilter.name.StartsWith("Legring"))
+            if (meshFilter.sharedMesh != null && meshFilter.transform.parent == pivot && !meshFilter.name.StartsWith("Legring"))
             {
-                Vector3[] vertices = meshFilter.sharedMesh.vertices;
-                foreach (Vector3 position in vertices)
+                foreach (Vector3 vertex in meshFilter.sharedMesh.vertices)
                 {
                     // Vertices are carried from the mesh's space into the pivot's space, so the
                     // lowest y is measured along the pivot's own axis.
-                    Vector3 vector = pivot.InverseTransformPoint(meshFilter.transform.TransformPoint(position));
-                    if (vector.y < num)
+                    Vector3 point = pivot.InverseTransformPoint(meshFilter.transform.TransformPoint(vertex));
+                    if (point.y < lowest)
                     {
-                        num = vector.y;
-                        result = vector;
+                        lowest = point.y;
+                        result = point;
                     }
                 }
                 break;
             }
         }
         // With no usable mesh, the tip stays at the pivot origin.
-        if (!(num < float.MaxValue))
+        if (lowest >= float.MaxValue)
         {
             return Vector3.zero;
         }
@@ -346,92 +344,91 @@ public class VesperModelAnimator : MonoBehaviour
     {
         // Frame-rate independent exponential approach: the same rate reaches the same fraction of
         // the target in the same time at any dt.
-        return Mathf.Lerp(current, target, 1f - Mathf.Exp((0f - rate) * dt));
+        return Mathf.Lerp(current, target, 1f - Mathf.Exp(-rate * dt));
     }
 
     private void Update()
     {
         float deltaTime = Time.deltaTime;
         // A zero or paused dt is skipped entirely, because velocity below divides by it.
-        if (!(deltaTime <= 0f))
+        if (deltaTime > 0f)
         {
             float time = Time.time;
-            Vector3 vector = (base.transform.position - _lastPos) / deltaTime;
-            _lastPos = base.transform.position;
+            Vector3 velocity = (transform.position - _lastPos) / deltaTime;
+            _lastPos = transform.position;
             // Speeds above 50 units per second (sqrMagnitude 2500) are treated as teleports and
             // zeroed, so the legs don't flail.
-            if (vector.sqrMagnitude > 2500f)
+            if (velocity.sqrMagnitude > 2500f)
             {
-                vector = Vector3.zero;
+                velocity = Vector3.zero;
             }
-            _smoothedVelocity = Vector3.Lerp(_smoothedVelocity, vector, 1f - Mathf.Exp(-10f * deltaTime));
-            Vector3 vector2 = base.transform.InverseTransformDirection(_smoothedVelocity);
-            Vector3 vector3 = new Vector3(vector2.x, 0f, vector2.z);
-            float magnitude = vector3.magnitude;
-            CharacterMotor characterMotor = ((!_body) ? null : _body.characterMotor);
+            _smoothedVelocity = Vector3.Lerp(_smoothedVelocity, velocity, 1f - Mathf.Exp(-10f * deltaTime));
+            Vector3 localVelocity = transform.InverseTransformDirection(_smoothedVelocity);
+            Vector3 planarVelocity = new Vector3(localVelocity.x, 0f, localVelocity.z);
+            float speed = planarVelocity.magnitude;
+            CharacterMotor motor = _body ? _body.characterMotor : null;
             // The motor's grounded flag is used when there is one; otherwise a short ray from 0.3
             // above the root looks for ground. Display mode is never airborne.
-            bool flag = !displayMode && (characterMotor ? (!characterMotor.isGrounded) : (!Physics.Raycast(base.transform.position + Vector3.up * 0.3f, Vector3.down, 0.75f, (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore)));
-            Airborne = flag;
-            _moving = Damp(_moving, flag ? 0f : Mathf.Clamp01(magnitude / 6f), flag ? 20f : 8f, deltaTime);
-            _sprint = Damp(_sprint, ((bool)_body && _body.isSprinting && magnitude > 1f) ? 1f : 0f, 6f, deltaTime);
-            float num = Mathf.Max(1f, ((bool)_body ? _body.baseMoveSpeed : 7f) * Mathf.Lerp(1f, _body ? _body.sprintingSpeedMultiplier : 1.45f, _sprint));
-            _cadence = Damp(_cadence, flag ? 0f : Mathf.Min(magnitude / num, 2.5f), flag ? 20f : 8f, deltaTime);
-            _air = Damp(_air, flag ? 1f : 0f, flag ? 16f : 10f, deltaTime);
+            bool airborne = !displayMode && (motor ? !motor.isGrounded : !Physics.Raycast(transform.position + Vector3.up * 0.3f, Vector3.down, 0.75f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore));
+            Airborne = airborne;
+            _moving = Damp(_moving, airborne ? 0f : Mathf.Clamp01(speed / 6f), airborne ? 20f : 8f, deltaTime);
+            _sprint = Damp(_sprint, _body && _body.isSprinting && speed > 1f ? 1f : 0f, 6f, deltaTime);
+            float strideSpeed = Mathf.Max(1f, (_body ? _body.baseMoveSpeed : 7f) * Mathf.Lerp(1f, _body ? _body.sprintingSpeedMultiplier : 1.45f, _sprint));
+            _cadence = Damp(_cadence, airborne ? 0f : Mathf.Min(speed / strideSpeed, MaxCadenceScale), airborne ? 20f : 8f, deltaTime);
+            _air = Damp(_air, airborne ? 1f : 0f, airborne ? 16f : 10f, deltaTime);
             // A landing pulse fires only after the air blend is past 0.4, so a brief hop doesn't
             // trigger a landing squash.
-            if (_wasAirborne && !flag && _air > 0.4f)
+            if (_wasAirborne && !airborne && _air > 0.4f)
             {
                 _land = 1f;
             }
-            _wasAirborne = flag;
+            _wasAirborne = airborne;
             _land = Mathf.MoveTowards(_land, 0f, deltaTime / 0.4f);
             // Squared so the landing dip falls off quickly: at half remaining time the weight is
             // 0.25.
-            float num2 = _land * _land;
-            Vector3 vector4 = ((magnitude > 0.3f) ? (vector3 / magnitude) : Vector3.forward);
-            Vector3 vector5 = (vector2 - _prevLocalVelocity) / deltaTime;
-            _prevLocalVelocity = vector2;
+            float landDip = _land * _land;
+            Vector3 moveDir = speed > 0.3f ? planarVelocity / speed : Vector3.forward;
+            Vector3 localAcceleration = (localVelocity - _prevLocalVelocity) / deltaTime;
+            _prevLocalVelocity = localVelocity;
             // The head lags opposite to acceleration, capped at 0.14. Below, a spring (stiffness
             // 150, damping 14) chases that target.
-            Vector3 vector6 = Vector3.ClampMagnitude((-vector5) * 0.012f, 0.14f);
-            _headVelocity += ((vector6 - _headOffset) * 150f - _headVelocity * 14f) * deltaTime;
+            Vector3 headLag = Vector3.ClampMagnitude(-localAcceleration * 0.012f, 0.14f);
+            _headVelocity += ((headLag - _headOffset) * 150f - _headVelocity * 14f) * deltaTime;
             _headOffset += _headVelocity * deltaTime;
             _headOffset = Vector3.ClampMagnitude(_headOffset, 0.18f);
             _fireTimer -= deltaTime;
-            _fire = Damp(_fire, (_fireTimer > 0f) ? 1f : 0f, 12f, deltaTime);
+            _fire = Damp(_fire, _fireTimer > 0f ? 1f : 0f, 12f, deltaTime);
             _kick = Mathf.MoveTowards(_kick, 0f, deltaTime * 7f);
             _pulse = Mathf.MoveTowards(_pulse, 0f, deltaTime * 4f);
-            float num3 = 0f;
-            float num4 = 0f;
+            float burst = 0f;
+            float dialate = 0f;
             if (_dialateTime >= 0f)
             {
                 _dialateTime += deltaTime;
-                float dialateTime = _dialateTime;
                 // Dialate envelope: ease out over 0.3 s, hold until 0.55 s, then ease back over
                 // 0.45 s, ending at DialateDuration (1 s).
-                num4 = ((dialateTime < 0.3f) ? Smooth(dialateTime / 0.3f) : ((!(dialateTime < 0.55f)) ? Smooth(1f - (dialateTime - 0.55f) / 0.45f) : 1f));
-                if (dialateTime > 0.15f && dialateTime < 0.55f)
+                dialate = _dialateTime < DialateOut ? Smooth(_dialateTime / DialateOut) : _dialateTime < 0.55f ? 1f : Smooth(1f - (_dialateTime - 0.55f) / DialateBack);
+                if (_dialateTime > 0.15f && _dialateTime < 0.55f)
                 {
                     // A half-sine burst between 0.15 s and 0.55 s widens the ring circle.
-                    num3 = Mathf.Sin((dialateTime - 0.15f) / 0.4f * 3.1415927f);
+                    burst = Mathf.Sin((_dialateTime - 0.15f) / 0.4f * Mathf.PI);
                 }
-                if (dialateTime >= 1f)
+                if (_dialateTime >= DialateDuration)
                 {
                     _dialateTime = -1f;
                 }
             }
             _circleAim = Damp(_circleAim, _aimingForcefeed ? 1f : 0f, 9f, deltaTime);
-            _circle = Mathf.Max(num4, _circleAim);
+            _circle = Mathf.Max(dialate, _circleAim);
             if (_circle > 0.001f)
             {
-                _circleAngle += 220f * deltaTime;
+                _circleAngle += CircleSpeed * deltaTime;
             }
             _orbit = Damp(_orbit, _aimingForcefeed ? 1f : 0f, 8f, deltaTime);
             if (_aimingForcefeed)
             {
                 _orbitTarget = float.NaN;
-                _orbitAngle += 200f * deltaTime;
+                _orbitAngle += OrbitSpeed * deltaTime;
             }
             else if (!float.IsNaN(_orbitTarget) || _orbitAngle % 120f != 0f)
             {
@@ -439,7 +436,7 @@ public class VesperModelAnimator : MonoBehaviour
                 {
                     _orbitTarget = Mathf.Ceil(_orbitAngle / 120f) * 120f;
                 }
-                _orbitAngle = Mathf.MoveTowards(_orbitAngle, _orbitTarget, 200f * deltaTime);
+                _orbitAngle = Mathf.MoveTowards(_orbitAngle, _orbitTarget, OrbitSpeed * deltaTime);
                 if (_orbitAngle >= _orbitTarget)
                 {
                     // The wrap happens only after the target is reached; MoveTowards approaches
@@ -450,7 +447,7 @@ public class VesperModelAnimator : MonoBehaviour
             }
             if (_tunnelActive)
             {
-                _tunnelSpin = 900f;
+                _tunnelSpin = TunnelSpinSpeed;
             }
             else
             {
@@ -459,134 +456,132 @@ public class VesperModelAnimator : MonoBehaviour
             _tunnelAngle += _tunnelSpin * deltaTime;
             // The tunnel pose stays while the spin is still winding down above 150 deg/s. It
             // blends in fast (rate 20) and out slower (rate 9).
-            _tunnel = Damp(_tunnel, (_tunnelActive || _tunnelSpin > 150f) ? 1f : 0f, _tunnelActive ? 20f : 9f, deltaTime);
-            float num5 = Mathf.Sin(time * 1.3f * 3.1415927f);
-            if ((bool)visual)
+            _tunnel = Damp(_tunnel, _tunnelActive || _tunnelSpin > 150f ? 1f : 0f, _tunnelActive ? 20f : 9f, deltaTime);
+            float breath = Mathf.Sin(time * BreathRate * Mathf.PI);
+            if (visual)
             {
-                visual.localPosition = new Vector3(0f, Mathf.Sin(time * 9f) * 0.012f * _moving - 0.09f * num2, 0f);
+                visual.localPosition = new Vector3(0f, Mathf.Sin(time * 9f) * 0.012f * _moving - 0.09f * landDip, 0f);
             }
-            Vector3 vector7 = base.transform.InverseTransformDirection(_fireDir);
+            Vector3 fireDir = transform.InverseTransformDirection(_fireDir);
             // Fire direction is kept at least 0.2 forward, so rings never point back through the
             // body.
-            if (vector7.z < 0.2f)
+            if (fireDir.z < 0.2f)
             {
-                vector7 = new Vector3(vector7.x, vector7.y, 0.2f);
+                fireDir = new Vector3(fireDir.x, fireDir.y, 0.2f);
             }
-            vector7.Normalize();
-            float num6 = (0f - 0.025f) * _moving * (0.5f + 0.5f * Mathf.Cos(3f * _walkPhase));
-            if ((bool)headGroup)
+            fireDir.Normalize();
+            float stepBob = -StepBob * _moving * (0.5f + 0.5f * Mathf.Cos(3f * _walkPhase));
+            if (headGroup)
             {
-                headGroup.localPosition = new Vector3(0f, num5 * 0.035f + 0.05f * _air - 0.05f * num2 + num6, 0f) - vector7 * (0.09f * _kick);
+                headGroup.localPosition = new Vector3(0f, breath * BreathHeight + 0.05f * _air - 0.05f * landDip + stepBob, 0f) - fireDir * (HeadKick * _kick);
             }
-            if ((bool)head)
+            if (head)
             {
                 head.localScale = _headRestScale * (1f + 0.18f * _pulse + 0.05f * _orbit * (0.5f + 0.5f * Mathf.Sin(time * 14f)));
                 head.localPosition = _headRestPos + _headOffset + Jiggle(time, 23, 0.016f * (0.5f + _moving + _air));
             }
-            _ringSpin += 25f * (1f + 2f * _moving + 6f * _orbit) * deltaTime;
+            _ringSpin += RingIdleSpin * (1f + 2f * _moving + 6f * _orbit) * deltaTime;
             if (neckRings != null)
             {
-                Vector3 vector8 = _headRestPos;
                 for (int i = 0; i < neckRings.Length; i++)
                 {
-                    Vector3 vector9 = Jiggle(time, i, 0.012f * (0.3f + _moving + _air));
-                    Vector3 vector10 = _neckRestPos[i] + vector9;
-                    Quaternion quaternion = _neckRestRot[i] * Quaternion.AngleAxis(_ringSpin * ((i % 2 == 0) ? 1f : (-1f)), Vector3.up);
-                    Vector3 localPosition = vector8 + vector7 * (0.32f + 0.13f * (float)i) + vector9 * 0.5f;
-                    Quaternion quaternion2 = Quaternion.FromToRotation(Vector3.up, vector7) * Quaternion.AngleAxis(_ringSpin * 3f, Vector3.up);
-                    neckRings[i].localPosition = Vector3.Lerp(vector10, localPosition, _fire);
-                    neckRings[i].localRotation = Quaternion.Slerp(quaternion, quaternion2, _fire);
+                    Vector3 jiggle = Jiggle(time, i, 0.012f * (0.3f + _moving + _air));
+                    Vector3 restPos = _neckRestPos[i] + jiggle;
+                    Quaternion restRot = _neckRestRot[i] * Quaternion.AngleAxis(_ringSpin * (i % 2 == 0 ? 1f : -1f), Vector3.up);
+                    Vector3 firePos = _headRestPos + fireDir * (FireRingDistance + FireRingGap * i) + jiggle * 0.5f;
+                    Quaternion fireRot = Quaternion.FromToRotation(Vector3.up, fireDir) * Quaternion.AngleAxis(_ringSpin * 3f, Vector3.up);
+                    neckRings[i].localPosition = Vector3.Lerp(restPos, firePos, _fire);
+                    neckRings[i].localRotation = Quaternion.Slerp(restRot, fireRot, _fire);
                 }
             }
-            StrideRate = Mathf.Lerp(1.7f, 3.1f, _sprint) * _cadence;
-            _walkPhase += deltaTime * 3.1415927f * 2f * Mathf.Max(StrideRate, 0.0001f);
+            StrideRate = Mathf.Lerp(WalkCadence, RunCadence, _sprint) * _cadence;
+            _walkPhase += deltaTime * Mathf.PI * 2f * Mathf.Max(StrideRate, 0.0001f);
             for (int j = 0; j < _legRestPos.Length; j++)
             {
                 if (!legs[j])
                 {
                     continue;
                 }
-                Vector3 vector11 = _legRestPos[j];
-                Vector3 lhs = new Vector3(vector11.x, 0f, vector11.z);
-                lhs = ((lhs.sqrMagnitude > 0.0001f) ? lhs.normalized : Vector3.forward);
-                Quaternion quaternion3 = Quaternion.AngleAxis(_orbitAngle, Vector3.up);
-                Vector3 localPosition2 = quaternion3 * vector11;
-                Vector3 vector12 = quaternion3 * lhs;
-                Quaternion quaternion4 = Quaternion.AngleAxis(Mathf.Lerp(Mathf.Lerp(6f + num5 * 1.5f, Mathf.Lerp(2f, -10f, _sprint), _moving), _airSplay, _air) + -14f * num2, Vector3.Cross(-vector12, Vector3.up));
+                Vector3 restPos = _legRestPos[j];
+                Vector3 outward = new Vector3(restPos.x, 0f, restPos.z);
+                outward = outward.sqrMagnitude > 0.0001f ? outward.normalized : Vector3.forward;
+                Quaternion orbit = Quaternion.AngleAxis(_orbitAngle, Vector3.up);
+                Vector3 walkPos = orbit * restPos;
+                Vector3 orbitOutward = orbit * outward;
+                Quaternion splay = Quaternion.AngleAxis(Mathf.Lerp(Mathf.Lerp(IdleSplay + breath * 1.5f, Mathf.Lerp(2f, RunSplay, _sprint), _moving), _airSplay, _air) + LandSplay * landDip, Vector3.Cross(-orbitOutward, Vector3.up));
                 // Legs are offset by 2π/3 (120 degrees), so the three legs step in turn.
-                float num7 = _walkPhase + (float)j * 2.0943952f;
-                float num8 = Mathf.Sin(num7);
+                float phase = _walkPhase + j * 2.0943952f;
+                float swing = Mathf.Sin(phase);
                 // Raising the sine to the power 0.55 flattens the swing near its extremes, so each
                 // leg dwells at front and back.
-                Quaternion quaternion5 = Quaternion.AngleAxis(Mathf.Sign(num8) * Mathf.Pow(Mathf.Abs(num8), 0.55f) * Mathf.Lerp(15f, 24f, _sprint) * _moving, Vector3.Cross(vector4, Vector3.up)) * quaternion4 * _legRestRot[j];
-                float num9 = Mathf.Pow(Mathf.Max(0f, Mathf.Cos(num7)), 0.8f) * Mathf.Lerp(0.17f, 0.26f, _sprint) * _moving;
-                float num10 = 0f;
-                if (TerrainFollow && !displayMode && (bool)_body && (bool)visual)
+                Quaternion walkRot = Quaternion.AngleAxis(Mathf.Sign(swing) * Mathf.Pow(Mathf.Abs(swing), 0.55f) * Mathf.Lerp(WalkSwing, RunSwing, _sprint) * _moving, Vector3.Cross(moveDir, Vector3.up)) * splay * _legRestRot[j];
+                float lift = Mathf.Pow(Mathf.Max(0f, Mathf.Cos(phase)), 0.8f) * Mathf.Lerp(WalkLift, RunLift, _sprint) * _moving;
+                float groundOffset = 0f;
+                if (TerrainFollow && !displayMode && _body && visual)
                 {
                     // Terrain offset fades out while airborne or tunnelling.
-                    float num11 = (1f - _air) * (1f - _tunnel);
-                    if (num11 > 0.001f)
+                    float groundWeight = (1f - _air) * (1f - _tunnel);
+                    if (groundWeight > 0.001f)
                     {
-                        Vector3 vector13 = visual.TransformPoint(localPosition2 + quaternion5 * _legTip[j]);
+                        Vector3 tip = visual.TransformPoint(walkPos + walkRot * _legTip[j]);
                         // The ray starts 0.55 above the tip and reaches 1.1 down, so it covers
                         // ground up to 0.55 above or below. The offset is then clamped to ±0.45.
-                        if (Physics.Raycast(vector13 + Vector3.up * 0.55f, Vector3.down, out var hitInfo, 1.1f, (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                        if (Physics.Raycast(tip + Vector3.up * 0.55f, Vector3.down, out var hit, 1.1f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                         {
-                            num10 = Mathf.Clamp(hitInfo.point.y - vector13.y, -0.45f, 0.45f) * num11;
+                            groundOffset = Mathf.Clamp(hit.point.y - tip.y, -MaxLegDrop, MaxLegRaise) * groundWeight;
                         }
                     }
                 }
-                _legGround[j] = Damp(_legGround[j], num10, 14f, deltaTime);
+                _legGround[j] = Damp(_legGround[j], groundOffset, GroundFollowRate, deltaTime);
                 // The offset is a world-space height, turned into the visual's local space so
                 // scaled or tilted models still lift vertically.
-                localPosition2 += (visual ? visual.InverseTransformVector(Vector3.up * _legGround[j]) : (Vector3.up * _legGround[j]));
-                localPosition2 += Vector3.up * (num9 + num5 * 0.01f);
-                Vector3 localPosition3 = localPosition2;
-                Vector3 vector14 = Quaternion.AngleAxis(_tunnelAngle, Vector3.up) * lhs;
+                walkPos += visual ? visual.InverseTransformVector(Vector3.up * _legGround[j]) : Vector3.up * _legGround[j];
+                walkPos += Vector3.up * (lift + breath * 0.01f);
+                Vector3 tunnelDir = Quaternion.AngleAxis(_tunnelAngle, Vector3.up) * outward;
                 // Reads headGroup's position from this frame, which was already set above.
-                Vector3 localPosition4 = _neckCenter + headGroupOffset() + vector14 * 0.22f;
-                Quaternion localRotation = Quaternion.FromToRotation(Vector3.down, vector14);
-                legs[j].localPosition = Vector3.Lerp(localPosition3, localPosition4, _tunnel);
-                legs[j].localRotation = Quaternion.Slerp(quaternion5, localRotation, _tunnel);
-                bool flag2 = Mathf.Cos(num7) > 0f;
+                Vector3 tunnelPos = _neckCenter + HeadGroupOffset() + tunnelDir * 0.22f;
+                Quaternion tunnelRot = Quaternion.FromToRotation(Vector3.down, tunnelDir);
+                legs[j].localPosition = Vector3.Lerp(walkPos, tunnelPos, _tunnel);
+                legs[j].localRotation = Quaternion.Slerp(walkRot, tunnelRot, _tunnel);
+                bool lifted = Mathf.Cos(phase) > 0f;
                 // A footstep plays on the lift-to-plant edge, only while grounded and walking, and
                 // never in the tunnel or forcefeed poses.
-                if (_legLifted[j] && !flag2 && (bool)_footsteps && _moving > 0.5f && !flag && _tunnel < 0.5f && _orbit < 0.5f)
+                if (_legLifted[j] && !lifted && _footsteps && _moving > 0.5f && !airborne && _tunnel < 0.5f && _orbit < 0.5f)
                 {
                     _footsteps.Step(j, LegTip(j));
                 }
-                _legLifted[j] = flag2;
+                _legLifted[j] = lifted;
             }
             if (legRings == null)
             {
                 return;
             }
-            Vector3 vector15 = new Vector3(0f, _headRestPos.y * 0.72f, 0.95f);
+            Vector3 circleCenter = new Vector3(0f, _headRestPos.y * 0.72f, CircleForward);
             for (int k = 0; k < legRings.Length; k++)
             {
-                Transform transform = legRings[k];
-                if ((bool)transform)
+                Transform ring = legRings[k];
+                if (ring)
                 {
-                    Vector3 vector16 = Jiggle(time, k + 7, 0.015f * (0.3f + _moving + _air));
-                    transform.localPosition = _legRingRestPos[k] + vector16;
-                    transform.localRotation = _legRingRestRot[k] * Quaternion.AngleAxis(_ringSpin * ((k % 2 != 0) ? 1f : (-1f)), Vector3.up);
-                    if (!(_circle <= 0.001f))
+                    Vector3 jiggle = Jiggle(time, k + 7, 0.015f * (0.3f + _moving + _air));
+                    ring.localPosition = _legRingRestPos[k] + jiggle;
+                    ring.localRotation = _legRingRestRot[k] * Quaternion.AngleAxis(_ringSpin * (k % 2 != 0 ? 1f : -1f), Vector3.up);
+                    if (_circle > 0.001f)
                     {
-                        float num12 = (_circleAngle + (float)k * 120f) * 0.017453292f;
-                        float num13 = 0.42f + 0.08f * num3 * num3;
-                        Vector3 position = vector15 + new Vector3(Mathf.Cos(num12), Mathf.Sin(num12), 0f) * num13;
-                        Quaternion b = Quaternion.FromToRotation(Vector3.up, Vector3.forward) * Quaternion.AngleAxis(_ringSpin * 4f, Vector3.up);
+                        float angle = (_circleAngle + k * 120f) * Mathf.Deg2Rad;
+                        float radius = CircleRadius + BurstRadius * burst * burst;
+                        Vector3 circlePos = circleCenter + new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * radius;
+                        Quaternion circleRot = Quaternion.FromToRotation(Vector3.up, Vector3.forward) * Quaternion.AngleAxis(_ringSpin * 4f, Vector3.up);
                         // World-space blend over the jiggled local pose, so the circle pose wins
                         // as _circle approaches 1.
-                        transform.position = Vector3.Lerp(transform.position, base.transform.TransformPoint(position), _circle);
-                        transform.rotation = Quaternion.Slerp(transform.rotation, base.transform.rotation * b, _circle);
+                        ring.position = Vector3.Lerp(ring.position, transform.TransformPoint(circlePos), _circle);
+                        ring.rotation = Quaternion.Slerp(ring.rotation, transform.rotation * circleRot, _circle);
                     }
                 }
             }
         }
     }
 
-    private Vector3 headGroupOffset()
+    private Vector3 HeadGroupOffset()
     {
         if (!headGroup)
         {
@@ -597,6 +592,6 @@ public class VesperModelAnimator : MonoBehaviour
 
     private static Vector3 Jiggle(float t, int seed, float amplitude)
     {
-        return amplitude * new Vector3(Mathf.Sin(t * 7.3f + (float)seed * 1.7f), Mathf.Sin(t * 9.1f + (float)seed * 2.3f), Mathf.Sin(t * 8.2f + (float)seed * 0.9f));
+        return amplitude * new Vector3(Mathf.Sin(t * 7.3f + seed * 1.7f), Mathf.Sin(t * 9.1f + seed * 2.3f), Mathf.Sin(t * 8.2f + seed * 0.9f));
     }
 }
