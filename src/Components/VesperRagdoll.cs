@@ -25,62 +25,61 @@ public class VesperRagdoll : MonoBehaviour
     /// </summary>
     internal static VesperRagdoll Break(Transform model, float lifetime)
     {
-        VesperModelAnimator vesperModelAnimator = (model ? model.GetComponent<VesperModelAnimator>() : null);
-        if (!vesperModelAnimator)
+        VesperModelAnimator animator = model ? model.GetComponent<VesperModelAnimator>() : null;
+        if (!animator)
         {
             return null;
         }
-        vesperModelAnimator.enabled = false;
-        VesperRagdoll vesperRagdoll = new GameObject("VesperRagdoll").AddComponent<VesperRagdoll>();
-        vesperRagdoll._lifetime = lifetime;
-        Vector3 vector = model.position + Vector3.up * (VesperModelBuilder.Height * 0.5f);
-        List<Transform> list = new List<Transform> { vesperModelAnimator.head };
-        if (vesperModelAnimator.neckRings != null)
+        animator.enabled = false;
+        VesperRagdoll ragdoll = new GameObject("VesperRagdoll").AddComponent<VesperRagdoll>();
+        ragdoll._lifetime = lifetime;
+        Vector3 center = model.position + Vector3.up * (VesperModelBuilder.Height * 0.5f);
+        List<Transform> parts = new List<Transform> { animator.head };
+        if (animator.neckRings != null)
         {
-            list.AddRange(vesperModelAnimator.neckRings);
+            parts.AddRange(animator.neckRings);
         }
-        if (vesperModelAnimator.legs != null)
+        if (animator.legs != null)
         {
-            list.AddRange(vesperModelAnimator.legs);
+            parts.AddRange(animator.legs);
         }
-        foreach (Transform item in list)
+        foreach (Transform part in parts)
         {
-            if (!item)
+            if (!part)
             {
                 continue;
             }
             // Parts move under the ragdoll root and keep their world pose; destroying that root
             // later takes them all with it.
-            item.SetParent(vesperRagdoll.transform, worldPositionStays: true);
+            part.SetParent(ragdoll.transform, worldPositionStays: true);
             // A part with no collidable mesh gets no rigidbody and isn't counted.
-            if (AddColliders(item))
+            if (AddColliders(part))
             {
-                Rigidbody rigidbody = item.gameObject.AddComponent<Rigidbody>();
+                Rigidbody rigidbody = part.gameObject.AddComponent<Rigidbody>();
                 rigidbody.mass = 5f;
                 rigidbody.drag = 0.2f;
                 rigidbody.angularDrag = 0.6f;
                 rigidbody.interpolation = RigidbodyInterpolation.Interpolate;
                 rigidbody.collisionDetectionMode = CollisionDetectionMode.ContinuousSpeculative;
-                Vector3 vector2 = item.position - vector;
-                vector2.y = 0f;
+                Vector3 outward = part.position - center;
+                outward.y = 0f;
                 // A part at the centre has no outward direction, so a random horizontal one is
                 // used instead: the circle lies in XY, and turning it 90° about X lays it in XZ.
-                Vector3 normalized = (((vector2.sqrMagnitude > 0.0001f) ? vector2.normalized : (Quaternion.Euler(90f, 0f, 0f) * (Vector3)UnityEngine.Random.insideUnitCircle.normalized)));
-                rigidbody.AddForce(normalized * UnityEngine.Random.Range(1.5f, 3f) + Vector3.up * UnityEngine.Random.Range(1f, 2.5f), ForceMode.VelocityChange);
+                Vector3 direction = outward.sqrMagnitude > 0.0001f ? outward.normalized : Quaternion.Euler(90f, 0f, 0f) * UnityEngine.Random.insideUnitCircle.normalized;
+                rigidbody.AddForce(direction * UnityEngine.Random.Range(1.5f, 3f) + Vector3.up * UnityEngine.Random.Range(1f, 2.5f), ForceMode.VelocityChange);
                 rigidbody.AddTorque(UnityEngine.Random.onUnitSphere * UnityEngine.Random.Range(2f, 6f), ForceMode.VelocityChange);
-                vesperRagdoll.Bodies.Add(rigidbody);
-                vesperRagdoll.PartCount++;
+                ragdoll.Bodies.Add(rigidbody);
+                ragdoll.PartCount++;
             }
         }
-        return vesperRagdoll;
+        return ragdoll;
     }
 
     private static bool AddColliders(Transform part)
     {
         bool result = false;
         part.gameObject.layer = Layer;
-        MeshFilter[] componentsInChildren = part.GetComponentsInChildren<MeshFilter>();
-        foreach (MeshFilter meshFilter in componentsInChildren)
+        foreach (MeshFilter meshFilter in part.GetComponentsInChildren<MeshFilter>())
         {
             Mesh sharedMesh = meshFilter.sharedMesh;
             if (!sharedMesh || meshFilter.name.EndsWith("Glow"))
@@ -112,7 +111,7 @@ public class VesperRagdoll : MonoBehaviour
         _age += Time.deltaTime;
         if (_age >= _lifetime)
         {
-            UnityEngine.Object.Destroy(base.gameObject);
+            Destroy(gameObject);
         }
     }
 }

@@ -31,9 +31,9 @@ public class VesperTracker : MonoBehaviour
 
     private void Awake()
     {
-        if ((bool)IndicatorPrefab)
+        if (IndicatorPrefab)
         {
-            _indicator = new Indicator(base.gameObject, IndicatorPrefab);
+            _indicator = new Indicator(gameObject, IndicatorPrefab);
         }
     }
 
@@ -69,13 +69,13 @@ public class VesperTracker : MonoBehaviour
     {
         _stopwatch += Time.fixedDeltaTime;
         // Searches run updateFrequency times a second, not every physics step.
-        if (!(_stopwatch < 1f / updateFrequency))
+        if (_stopwatch >= 1f / updateFrequency)
         {
             _stopwatch = 0f;
             Search();
             if (_indicator != null)
             {
-                _indicator.targetTransform = (_target ? _target.transform : null);
+                _indicator.targetTransform = _target ? _target.transform : null;
             }
         }
     }
@@ -87,8 +87,7 @@ public class VesperTracker : MonoBehaviour
             _target = null;
             return;
         }
-        TeamMask enemyTeams = TeamMask.GetEnemyTeams(_team.teamIndex);
-        _search.teamMaskFilter = enemyTeams;
+        _search.teamMaskFilter = TeamMask.GetEnemyTeams(_team.teamIndex);
         _search.filterByLoS = true;
         _search.filterByDistinctEntity = true;
         _search.searchOrigin = _inputBank.aimOrigin;
@@ -98,9 +97,9 @@ public class VesperTracker : MonoBehaviour
         _search.maxAngleFilter = maxAngle;
         _search.RefreshCandidates();
         // Without this, the body's own hurtboxes could be picked.
-        _search.FilterOutGameObject(base.gameObject);
+        _search.FilterOutGameObject(gameObject);
         // Results are sorted by angle, so this is the living target nearest the aim line. It is
         // null when no candidate is alive.
-        _target = _search.GetResults().FirstOrDefault((HurtBox h) => (bool)h && (bool)h.healthComponent && h.healthComponent.alive);
+        _target = _search.GetResults().FirstOrDefault(h => h && h.healthComponent && h.healthComponent.alive);
     }
 }
