@@ -9,8 +9,8 @@ namespace VesperMod
         private const string GreyEnd = "</color></style>";
 
         internal const string Lore =
-"<style=cMono><color=#8C8C8C>//-- AUTO-TRANSCRIPTION FROM VOID EXTRACTION SIMULATOR: " +
-"ENTROPY RED UNIT INTERNAL LOGS --//</color></style>\n\n" +
+Grey + "//-- AUTO-TRANSCRIPTION FROM VOID EXTRACTION SIMULATOR: " +
+"ENTROPY RED UNIT INTERNAL LOGS --//" + GreyEnd + "\n\n" +
 "ERR.004 - FAILED DEVISION OF IRRATIONAL\n\n" +
 "ERR.000 - your body will listen to the [ void ]\n\n" +
 "STATUS.930 - MOTORS FAILED, RESETTING\n\n" +
@@ -24,7 +24,7 @@ namespace VesperMod
 "ERR.0?0 - ATTEMPTING REMOV??AL\n\n" +
 "ERR???ATT?RE??\n\n???R??L\n\n" +
 "????????????????? [ feed ] ??????\n\n" +
-"<style=cMono><color=#8C8C8C>//-- COMMUNICATIONS ARRAY OFFLINE, LOGS ARCHIVED --//</color></style>";
+Grey + "//-- COMMUNICATIONS ARRAY OFFLINE, LOGS ARCHIVED --//" + GreyEnd;
 
         /// <summary>
         /// Uses the invariant culture so the text looks the same in every locale, e.g. 0.25 gives

@@ -43,7 +43,7 @@ namespace VesperMod.Assets
                 "RoR2/Base/Nullifier/NullifierExplosion.prefab");
             // Only register a sound event when the explosion effect doesn't already play one itself.
             Dialate.ExplodeSoundEvent = ExplosionSoundUnlessBuiltIn(Dialate.ExplosionEffectPrefab,
-                "Play_voidman_m2_explode", "nseVesperDialateExplode");
+                VesperSounds.DialateExplode, "nseVesperDialateExplode");
 
             VesperTracker.IndicatorPrefab = CreateHexIndicator();
 
@@ -166,7 +166,7 @@ namespace VesperMod.Assets
             controller.deathMode = deathMode;
             // The death variant waits one second before it starts; the ordinary one begins at
             // once.
-            controller.startDelay = deathMode ? 1f : 0f;
+            controller.startDelay = deathMode ? VesperImplosionController.DeathDelay : 0f;
             return prefab;
         }
 

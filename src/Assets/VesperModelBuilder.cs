@@ -40,7 +40,7 @@ namespace VesperMod.Assets
         {
             get
             {
-                ObjModel.Part head = Source.Find("Head1");
+                ObjModel.Part head = Source.Find(ObjModel.HeadGroup);
                 // Without a Head1 part the head is placed at 90% of the model height, matching the
                 // fallback node in Build.
                 return head != null ? head.Center : new Vector3(0f, Source.Height * 0.9f, 0f);
@@ -94,7 +94,7 @@ namespace VesperMod.Assets
                 {
                     Transform tp = Part(part, headGroup, Vector3.zero, ring ? VesperAssets.MatRing : VesperAssets.MatVoid, rendererInfos, !ring);
                     if (ring) { neckRings.Add(tp); } // neck rings ride the head group
-                    if (part.Name == "Head1") { head = tp; }
+                    if (part.Name == ObjModel.HeadGroup) { head = tp; }
                 }
             }
             // Orders leg rings to match the order of the legs array, so the animator can pair them

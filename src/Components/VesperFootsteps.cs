@@ -1,5 +1,6 @@
 using RoR2;
 using UnityEngine;
+using VesperMod.Assets;
 
 namespace VesperMod.Components
 {
@@ -47,7 +48,7 @@ namespace VesperMod.Components
                     AkSoundEngine.SetSwitch("material", surface.materialSwitchString, _body.gameObject);
                 }
             }
-            var playingId = Util.PlaySound("Play_treeBot_step", _body.gameObject);
+            var playingId = Util.PlaySound(VesperSounds.Footstep, _body.gameObject);
             Stepped?.Invoke(_body, leg, playingId);
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
+using VesperMod.Assets;
 using VesperMod.Mechanics;
 
 namespace VesperMod.Components
@@ -65,7 +66,7 @@ namespace VesperMod.Components
         void Start()
         {
             // the humming loop runs for as long as the orb grows; it is stopped on the explode cue or when the orb goes
-            Util.PlaySound("Play_nullifier_death_vortex_loop", gameObject);
+            Util.PlaySound(VesperSounds.ImplosionLoop, gameObject);
         }
 
         // Ease-in-out: the orb tightens slowly at first, then accelerates in (and this keeps the pull ramp).
@@ -89,8 +90,8 @@ namespace VesperMod.Components
             {
                 _clientBoomPlayed = true;
                 // each client plays the explode itself once the sphere is fully grown
-                Util.PlaySound("Stop_nullifier_death_vortex_loop", gameObject);
-                Util.PlaySound("Play_nullifier_death_vortex_explode", gameObject);
+                Util.PlaySound(VesperSounds.ImplosionLoopStop, gameObject);
+                Util.PlaySound(VesperSounds.ImplosionExplode, gameObject);
             }
         }
 
@@ -154,7 +155,7 @@ namespace VesperMod.Components
         void OnDestroy()
         {
             // whatever ends the orb also ends the hum
-            Util.PlaySound("Stop_nullifier_death_vortex_loop", gameObject);
+            Util.PlaySound(VesperSounds.ImplosionLoopStop, gameObject);
         }
 
         internal static bool IsBoss(CharacterBody body)
@@ -235,7 +236,7 @@ namespace VesperMod.Components
 
         internal struct DetonationInfo
         {
-            internal UnityEngine.Vector3 Position;
+            internal Vector3 Position;
             internal bool Death;
             internal int Hits;     // combatants the burst reached
             internal int Kills;    // of those, how many died

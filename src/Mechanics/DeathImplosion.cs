@@ -1,5 +1,6 @@
 using RoR2;
 using VesperMod.Components;
+using VesperMod.Survivor;
 
 namespace VesperMod.Mechanics
 {
@@ -14,7 +15,7 @@ namespace VesperMod.Mechanics
         {
             var victim = report?.victimBody;
             // Filters by name token, so only Vesper bodies of any team pass this check.
-            if (!victim || victim.baseNameToken != "VESPER_BODY_NAME")
+            if (!victim || victim.baseNameToken != VesperBodyFactory.NameToken)
             {
                 return;
             }

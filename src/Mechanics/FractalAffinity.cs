@@ -5,6 +5,7 @@ using UnityEngine.Networking;
 using MonoMod.Cil;
 using Mono.Cecil.Cil;
 using System.Linq;
+using VesperMod.Survivor;
 
 namespace VesperMod.Mechanics
 {
@@ -50,7 +51,7 @@ namespace VesperMod.Mechanics
 
         internal static bool IsVesper(CharacterBody body)
         {
-            return body && body.baseNameToken == "VESPER_BODY_NAME";
+            return body && body.baseNameToken == VesperBodyFactory.NameToken;
         }
 
         /// <summary>Void item total across every tier she carries.</summary>

@@ -2,6 +2,7 @@ using EntityStates;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
+using VesperMod.Assets;
 using VesperMod.Components;
 
 namespace VesperMod.States
@@ -30,7 +31,7 @@ namespace VesperMod.States
         {
             base.OnEnter();
             // The returned ID lets OnExit stop exactly this charge sound.
-            _chargeSoundId = Util.PlaySound("Play_voidman_m2_chargeUp", gameObject);
+            _chargeSoundId = Util.PlaySound(VesperSounds.ForcefeedAimStart, gameObject);
 
             if (cameraTargetParams)
             {
@@ -95,7 +96,7 @@ namespace VesperMod.States
             if (!_loopPlaying && fixedAge >= ChargeSoundTime)
             {
                 _loopPlaying = true;
-                Util.PlaySound("Play_voidman_m2_charged_loop", gameObject);
+                Util.PlaySound(VesperSounds.ForcefeedAimLoop, gameObject);
             }
 
             // Input is read only by the authority; sounds above still play on every instance.
@@ -129,7 +130,7 @@ namespace VesperMod.States
             AkSoundEngine.StopPlayingID(_chargeSoundId);
             if (_loopPlaying)
             {
-                Util.PlaySound("Stop_voidman_m2_charged_loop", gameObject);
+                Util.PlaySound(VesperSounds.ForcefeedAimLoopStop, gameObject);
             }
 
             _aimRequest?.Dispose();

@@ -2,6 +2,7 @@ using EntityStates;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
+using VesperMod.Assets;
 using VesperMod.Components;
 
 namespace VesperMod.States
@@ -19,7 +20,7 @@ namespace VesperMod.States
         public override void OnEnter()
         {
             base.OnEnter();
-            Util.PlaySound("Play_voidman_R_activate", gameObject);
+            Util.PlaySound(VesperSounds.ForcefeedCast, gameObject);
             GetModelTransform()?.GetComponent<VesperModelAnimator>()?.Pulse(1.0f);
             if (NetworkServer.active)
             {

@@ -3,6 +3,7 @@ using RoR2;
 using R2API;
 using UnityEngine;
 using UnityEngine.Networking;
+using VesperMod.Assets;
 using VesperMod.Components;
 using VesperMod.Mechanics;
 
@@ -57,7 +58,7 @@ namespace VesperMod.States
             }
 
             characterBody.SetAimTimer(1.5f);
-            Util.PlaySound("Play_voidman_m2_shoot_fullCharge", gameObject);
+            Util.PlaySound(VesperSounds.DialateCast, gameObject);
             GetModelTransform()?.GetComponent<VesperModelAnimator>()?.PlayDialate();
 
             if (NetworkServer.active)

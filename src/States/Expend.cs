@@ -3,6 +3,7 @@ using RoR2;
 using R2API;
 using UnityEngine;
 using UnityEngine.Networking;
+using VesperMod.Assets;
 using VesperMod.Components;
 using VesperMod.Mechanics;
 
@@ -32,13 +33,13 @@ namespace VesperMod.States
             _duration = 1f / (shotsPerSecond * Mathf.Max(attackSpeedStat, 0.01f));
 
             characterBody.SetAimTimer(2f);
-            Util.PlaySound("Play_voidman_m1_shoot", gameObject);
+            Util.PlaySound(VesperSounds.ExpendShoot, gameObject);
             var animator = GetModelTransform()?.GetComponent<VesperModelAnimator>();
             animator?.OnExpendShot(GetAimRay().direction);
 
             if (MuzzleFlashPrefab)
             {
-                EffectManager.SimpleMuzzleFlash(MuzzleFlashPrefab, gameObject, "Muzzle", false);
+                EffectManager.SimpleMuzzleFlash(MuzzleFlashPrefab, gameObject, VesperModelBuilder.ChildMuzzle, false);
             }
 
             // Only the authority fires the bullet. The server separately adds the Curse, so each
@@ -76,7 +77,7 @@ namespace VesperMod.States
                 radius = 0.3f,
                 smartCollision = true,
                 isCrit = RollCrit(),
-                muzzleName = "Muzzle",
+                muzzleName = VesperModelBuilder.ChildMuzzle,
                 tracerEffectPrefab = TracerPrefab,
                 hitEffectPrefab = HitEffectPrefab,
                 damageType = new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic,

@@ -2,6 +2,7 @@ using EntityStates;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
+using VesperMod.Assets;
 using VesperMod.Components;
 using VesperMod.Mechanics;
 
@@ -57,7 +58,7 @@ namespace VesperMod.States
             }
             _direction.Normalize();
 
-            Util.PlaySound("Play_voidman_shift_start", gameObject);
+            Util.PlaySound(VesperSounds.TunnelStart, gameObject);
 
             var model = GetModelTransform();
             if (model)
@@ -151,7 +152,7 @@ namespace VesperMod.States
             // Only when the state machine is not being destroyed.
             if (!outer.destroying)
             {
-                Util.PlaySound("Play_voidman_shift_end", gameObject);
+                Util.PlaySound(VesperSounds.TunnelEnd, gameObject);
                 SpawnBlinkEffect();
             }
 

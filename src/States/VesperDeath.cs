@@ -1,5 +1,6 @@
 using EntityStates;
 using RoR2.Audio;
+using VesperMod.Assets;
 using VesperMod.Components;
 
 namespace VesperMod.States
@@ -21,14 +22,14 @@ namespace VesperMod.States
             }
 
             // The death sound plays where she stands.
-            PointSoundManager.EmitSoundLocal("Play_minorConstruct_death", cachedModelTransform.position);
+            PointSoundManager.EmitSoundLocal(VesperSounds.Death, cachedModelTransform.position);
 
             // The break is at once; the loose parts last until the implosion detonates, or the
             // fallback 12 s without it.
-            var implosionDelay = VesperConfig.DeathImplosionDiameter.Value > 0f
-                ? 1f + VesperConfig.DeathImplosionGrowTime.Value
-                : 12f;
-            VesperRagdoll.Break(cachedModelTransform, implosionDelay);
+            var partsLifetime = VesperConfig.DeathImplosionDiameter.Value > 0f
+                ? VesperImplosionController.DeathDelay + VesperConfig.DeathImplosionGrowTime.Value
+                : VesperRagdoll.FallbackLifetime;
+            VesperRagdoll.Break(cachedModelTransform, partsLifetime);
         }
     }
 }
