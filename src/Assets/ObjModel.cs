@@ -100,7 +100,7 @@ namespace VesperMod.Assets
             // The pivot and the floor offset are in file axes, before ToUnity swaps them.
             var pivot = head != null ? BoundsOf(new List<Group> { head }, positions).center : whole.center;
             // The model's origin: under the head's centre, on the floor of the whole model
-            var sample = new Vector3(pivot.x, whole.min.y, pivot.z);
+            var origin = new Vector3(pivot.x, whole.min.y, pivot.z);
 
             var model = new Model { Height = whole.size.y * metersPerStud };
             foreach (var g in groups)
@@ -109,9 +109,9 @@ namespace VesperMod.Assets
                 var nrm = new List<Vector3>(g.Corners.Count);
                 foreach (var c in g.Corners)
                 {
-                    // Offsetting happens before the axis swap and scaling, since sample is in file
+                    // Offsetting happens before the axis swap and scaling, since origin is in file
                     // units.
-                    pos.Add(ToUnity(positions[c[0]] - sample) * metersPerStud);
+                    pos.Add(ToUnity(positions[c[0]] - origin) * metersPerStud);
                     // A missing or out-of-range normal becomes zero. It is then left out of the
                     // flip test, and normals are recalculated for the part.
                     nrm.Add(c[1] >= 0 && c[1] < normals.Count ? ToUnity(normals[c[1]]).normalized : Vector3.zero);

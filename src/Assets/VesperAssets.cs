@@ -239,7 +239,7 @@ namespace VesperMod.Assets
 
         /// <summary>Plain HGStandard material, used where the game's materials are missing.</summary>
         internal static Material CreateMaterial(string name, Color color, float smoothness,
-            System.Nullable<Color> emission = null)
+            Color? emission = null)
         {
             // Needs Init to have set HGStandard.
             var mat = new Material(HGStandard) { name = name };

@@ -175,7 +175,7 @@ namespace VesperMod.Assets
                         name = textureName,
                         wrapMode = TextureWrapMode.Clamp
                     };
-                    if (!UnityEngine.ImageConversion.LoadImage(tex, bytes))
+                    if (!ImageConversion.LoadImage(tex, bytes))
                     {
                         throw new System.Exception("not a readable PNG");
                     }

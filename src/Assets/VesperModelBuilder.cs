@@ -85,16 +85,16 @@ namespace VesperMod.Assets
                 if (ring && part.Name.StartsWith("Legring", StringComparison.Ordinal))
                 {
                     Transform legPivot = NearestLeg(part, legPivots);
-                    Transform rp = legPivot
+                    Transform legRing = legPivot
                         ? Part(part, legPivot, legPivot.localPosition, VesperAssets.MatRing, rendererInfos)
                         : Part(part, visual, Vector3.zero, VesperAssets.MatRing, rendererInfos);
-                    legRings.Add(rp);
+                    legRings.Add(legRing);
                 }
                 else
                 {
-                    Transform tp = Part(part, headGroup, Vector3.zero, ring ? VesperAssets.MatRing : VesperAssets.MatVoid, rendererInfos, !ring);
-                    if (ring) { neckRings.Add(tp); } // neck rings ride the head group
-                    if (part.Name == ObjModel.HeadGroup) { head = tp; }
+                    Transform partNode = Part(part, headGroup, Vector3.zero, ring ? VesperAssets.MatRing : VesperAssets.MatVoid, rendererInfos, !ring);
+                    if (ring) { neckRings.Add(partNode); } // neck rings ride the head group
+                    if (part.Name == ObjModel.HeadGroup) { head = partNode; }
                 }
             }
             // Orders leg rings to match the order of the legs array, so the animator can pair them

@@ -34,12 +34,12 @@ namespace VesperMod.Components
             bool any = false;
             for (int i = 0; i < infos.Length; i++)
             {
-                var skin = VesperAssets.MenuVariant(infos[i].defaultMaterial);
-                if (!skin) continue;   // no menu variant for this material
-                infos[i].defaultMaterial = skin;
+                var variant = VesperAssets.MenuVariant(infos[i].defaultMaterial);
+                if (!variant) continue;   // no menu variant for this material
+                infos[i].defaultMaterial = variant;
                 // The renderer is set directly as well, so the change shows even before the model
                 // re-applies its materials.
-                if (infos[i].renderer) infos[i].renderer.sharedMaterial = skin;
+                if (infos[i].renderer) infos[i].renderer.sharedMaterial = variant;
                 any = true;
             }
             // The null-conditional covers the case where the private field is not found by name;

@@ -8,7 +8,7 @@ using VesperMod.Components;
 namespace VesperMod.States
 {
     /// <summary>
-    /// S4 FORCEFEED, aiming stage. An area indicator follows the world point hit within ForcefeedRange,
+    /// FORCEFEED, aiming stage. An area indicator follows the world point hit within ForcefeedRange,
     /// else the point at range. Primary or Special confirms after a short grace period, as does reaching
     /// the maximum duration, and casts at that point. Utility cancels and refunds a stock.
     /// </summary>
@@ -48,8 +48,7 @@ namespace VesperMod.States
             {
                 _indicator = Object.Instantiate(AreaIndicatorPrefab);
                 // The indicator scale is half the configured implosion diameter.
-                float fb = VesperConfig.ImplosionDiameter.Value * 0.5f;
-                _indicator.transform.localScale = Vector3.one * fb;
+                _indicator.transform.localScale = Vector3.one * (VesperConfig.ImplosionDiameter.Value * 0.5f);
             }
         }
 

@@ -8,7 +8,7 @@ using VesperMod.Components;
 namespace VesperMod.States
 {
     /// <summary>
-    /// S4 FORCEFEED, cast. The confirmed point travels in the state's network payload; the server spawns
+    /// FORCEFEED, cast. The confirmed point travels in the state's network payload; the server spawns
     /// the implosion there.
     /// </summary>
     public class CastForcefeed : BaseSkillState

@@ -34,8 +34,7 @@ namespace VesperMod.States
 
             characterBody.SetAimTimer(2f);
             Util.PlaySound(VesperSounds.ExpendShoot, gameObject);
-            var animator = GetModelTransform()?.GetComponent<VesperModelAnimator>();
-            animator?.OnExpendShot(GetAimRay().direction);
+            GetModelTransform()?.GetComponent<VesperModelAnimator>()?.OnExpendShot(GetAimRay().direction);
 
             if (MuzzleFlashPrefab)
             {

@@ -14,7 +14,7 @@ namespace VesperMod.Survivor
 {
     /// <summary>
     /// Skill definitions and single-variant families for VESPER's four skill slots and the hidden affinity
-    /// slot. S2 DIALATE carries a VesperTrackingSkillDef: it can only execute while a tracking target is held.
+    /// slot. DIALATE carries a VesperTrackingSkillDef: it can only execute while a tracking target is held.
     /// </summary>
     internal static class VesperSkills
     {
@@ -165,7 +165,7 @@ namespace VesperMod.Survivor
     }
 
     /// <summary>
-    /// S2 DIALATE's tracking gate. While the body's VesperTracker holds no target the skill is neither ready
+    /// DIALATE's tracking gate. While the body's VesperTracker holds no target the skill is neither ready
     /// nor executable.
     /// </summary>
     public class VesperTrackingSkillDef : SkillDef
