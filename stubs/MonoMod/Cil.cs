@@ -22,7 +22,7 @@ namespace MonoMod.Cil
         private static readonly List<Delegate> Kept = new List<Delegate>();
 
         // Cecil and Reflection.Emit give each opcode the same value.
-        private static readonly Dictionary<short, System.Reflection.Emit.OpCode> Emitted = typeof(EmitOpCodes)
+        private static readonly Dictionary<short, System.Reflection.Emit.OpCode> OpCodesByValue = typeof(EmitOpCodes)
             .GetFields(BindingFlags.Public | BindingFlags.Static)
             .Select(f => (System.Reflection.Emit.OpCode)f.GetValue(null))
             .ToDictionary(o => o.Value);
@@ -88,7 +88,7 @@ namespace MonoMod.Cil
             foreach (var instr in Instrs)
             {
                 il.MarkLabel(labels[instr]);
-                var opcode = Emitted[instr.OpCode.Value];
+                var opcode = OpCodesByValue[instr.OpCode.Value];
                 var token = (instr.Operand as MemberReference)?.MetadataToken.ToInt32() ?? 0;
                 switch (instr.Operand)
                 {
@@ -98,7 +98,7 @@ namespace MonoMod.Cil
                     case Instruction target:
                         // Inserted instructions can push a short branch out of its reach.
                         il.Emit(opcode.OperandType == OperandType.ShortInlineBrTarget
-                            ? Emitted.Values.First(o => o.Name == opcode.Name.Replace(".s", ""))
+                            ? OpCodesByValue.Values.First(o => o.Name == opcode.Name.Replace(".s", ""))
                             : opcode, labels[target]);
                         break;
                     case VariableDefinition local when opcode.OperandType == OperandType.ShortInlineVar:
@@ -239,8 +239,7 @@ namespace MonoMod.Cil
 
         public static bool MatchStloc(this Instruction instr, out int index)
         {
-            var code = instr.OpCode.Code;
-            index = code switch
+            index = instr.OpCode.Code switch
             {
                 Code.Stloc_0 => 0,
                 Code.Stloc_1 => 1,

@@ -194,9 +194,9 @@ namespace RoR2
                     return Engine.NewPrefab(name);
                 case "RoR2/DLC1/ElementalRingVoid/ElementalRingVoidBlackHole.prefab":
                     var hole = Engine.NewPrefab(name);
-                    foreach (var system in new[] { "SwingTrail, Smaller", "SwingTrail, Smaller (1)", "Sparks", "NoiseGlow" })
+                    foreach (var childName in new[] { "SwingTrail, Smaller", "SwingTrail, Smaller (1)", "Sparks", "NoiseGlow" })
                     {
-                        Engine.NewChild(hole, system).AddComponent<ParticleSystem>();
+                        Engine.NewChild(hole, childName).AddComponent<ParticleSystem>();
                     }
                     return hole;
             }
@@ -238,9 +238,9 @@ namespace RoR2
             var bodyMachine = go.AddComponent<EntityStateMachine>();
             bodyMachine.customName = "Body";
             bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
-            var weapon = go.AddComponent<EntityStateMachine>();
-            weapon.customName = "Weapon";
-            weapon.mainStateType = new SerializableEntityStateType(typeof(Idle));
+            var weaponMachine = go.AddComponent<EntityStateMachine>();
+            weaponMachine.customName = "Weapon";
+            weaponMachine.mainStateType = new SerializableEntityStateType(typeof(Idle));
             go.AddComponent<CapsuleCollider>().height = 1.82f;
             go.AddComponent<AkBank>();
 

@@ -114,8 +114,8 @@ namespace UnityEngine
         /// <summary>Runs the messages a change of activeInHierarchy brings.</summary>
         internal static void ActivationChanged(GameObject root, bool wasActive)
         {
-            var now = root.activeInHierarchy;
-            if (now == wasActive)
+            var isActive = root.activeInHierarchy;
+            if (isActive == wasActive)
             {
                 return;
             }
@@ -123,7 +123,7 @@ namespace UnityEngine
             {
                 foreach (var component in go.components.ToArray())
                 {
-                    if (now && go.activeInHierarchy)
+                    if (isActive && go.activeInHierarchy)
                     {
                         if (!component.awoken)
                         {
@@ -134,7 +134,7 @@ namespace UnityEngine
                             Call(component, "OnEnable");
                         }
                     }
-                    else if (!now && component.awoken && component is Behaviour b && b.enabled)
+                    else if (!isActive && component.awoken && component is Behaviour b && b.enabled)
                     {
                         Call(component, "OnDisable");
                     }

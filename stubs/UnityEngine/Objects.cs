@@ -32,12 +32,11 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var copy = Engine.Clone(original, null, false, root =>
+            return Engine.Clone(original, null, false, root =>
             {
                 root.position = position;
                 root.rotation = rotation;
             });
-            return copy;
         }
 
         /// <summary>Takes effect at the end of the current (or next) frame.</summary>
@@ -93,9 +92,9 @@ namespace UnityEngine
             {
                 return;
             }
-            var was = activeInHierarchy;
+            var wasActive = activeInHierarchy;
             active = value;
-            Engine.ActivationChanged(this, was);
+            Engine.ActivationChanged(this, wasActive);
         }
 
         /// <summary>An active object by name.</summary>
@@ -111,7 +110,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component
         {
-            var component = (T)Activator.CreateInstance(typeof(T));
+            var component = Activator.CreateInstance<T>();
             Attach(component);
             if (activeInHierarchy)
             {
