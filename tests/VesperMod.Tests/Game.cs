@@ -28,7 +28,6 @@ namespace VesperMod.Tests
         internal static readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), "vesper-tests-" + Guid.NewGuid().ToString("N"));
         internal static readonly string ConfigPath = Path.Combine(ConfigFolder, VesperPlugin.Guid + ".cfg");
         internal static readonly VesperPlugin Plugin;
-        internal static readonly GameObject Floor;
         private static readonly List<GameObject> Spawned = new List<GameObject>();
 
         static Game()
@@ -41,12 +40,12 @@ namespace VesperMod.Tests
             Chainloader.PluginInfos[Compat.LookingGlassCompat.Guid] = new PluginInfo();
             Plugin = new GameObject("BepInEx_Manager").AddComponent<VesperPlugin>();
 
-            Floor = new GameObject("Floor") { layer = LayerIndex.world.intVal };
-            Floor.transform.position = new Vector3(0f, -0.5f, 0f);
-            Floor.AddComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
+            var floor = new GameObject("Floor") { layer = LayerIndex.world.intVal };
+            floor.transform.position = new Vector3(0f, -0.5f, 0f);
+            floor.AddComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
             var stone = ScriptableObject.CreateInstance<SurfaceDef>();
             stone.materialSwitchString = "stone";
-            Floor.AddComponent<SurfaceDefProvider>().surfaceDef = stone;
+            floor.AddComponent<SurfaceDefProvider>().surfaceDef = stone;
         }
 
         internal static ConfigFile PluginConfig =>

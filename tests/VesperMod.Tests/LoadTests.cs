@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -14,7 +13,7 @@ using Xunit;
 
 namespace VesperMod.Tests
 {
-    /// <summary>J1-J7: what the plug-in builds as it loads.</summary>
+    /// <summary>What the plug-in builds as it loads.</summary>
     public class LoadTests
     {
         public LoadTests()
@@ -23,7 +22,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J1_LoadsEverythingAndSaysSoWithoutAnError()
+        public void LoadsEverythingAndSaysSoWithoutAnError()
         {
             Assert.Contains("[Info   :V.E.S.P.E.R] V.E.S.P.E.R 1.1.2 loaded.", Game.Log);
             Assert.DoesNotContain(Game.Log, line => line.StartsWith("[Error"));
@@ -34,7 +33,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J2_TheFileHoldsEveryEntryAndItsEditedValueReachesTheBody()
+        public void TheFileHoldsEveryEntryAndItsEditedValueReachesTheBody()
         {
             var text = File.ReadAllText(Game.ConfigPath);
             Assert.Equal(8, text.Split('\n').Count(l => l.StartsWith("[")));
@@ -67,7 +66,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J3_EveryTokenIsRegisteredWithTheConfigNumbers()
+        public void EveryTokenIsRegisteredWithTheConfigNumbers()
         {
             var tokens = new[]
             {
@@ -112,7 +111,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J4_TheEmbeddedModelIsBuiltIntoVesper()
+        public void TheEmbeddedModelIsBuiltIntoVesper()
         {
             var source = VesperModelBuilder.Source;
             Assert.Equal(new[] { "Head1", "Ring1", "Ring2", "Leg1", "Legring1", "Leg2", "Legring2", "Leg3", "Legring3" }, source.Parts.Select(p => p.Name));
@@ -170,7 +169,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J5_IconsAreDrawnOverThePurpleGradient()
+        public void IconsAreDrawnOverThePurpleGradient()
         {
             var sprites = new[]
             {
@@ -191,7 +190,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J6_VesperBodyIsACommandoCloneSetUpAsVesper()
+        public void VesperBodyIsACommandoCloneSetUpAsVesper()
         {
             var prefab = VesperBodyFactory.BodyPrefab;
             var body = prefab.GetComponent<CharacterBody>();
@@ -233,7 +232,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J7_TheAIMasterDrivesVesper()
+        public void TheAIMasterDrivesVesper()
         {
             var master = VesperAI.MasterPrefab;
             Assert.Equal("VesperMonsterMaster", master.name);

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace VesperMod.Tests
 {
-    /// <summary>J12-J14: Feast, Fractal Affinity and death, on a spawned VESPER.</summary>
+    /// <summary>Feast, Fractal Affinity and death, on a spawned VESPER.</summary>
     public class MechanicsTests
     {
         public MechanicsTests()
@@ -28,7 +28,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J12_FeastStacksAddMaxHealthAndStayWithTheMaster()
+        public void FeastStacksAddMaxHealthAndStayWithTheMaster()
         {
             var vesper = Game.SpawnVesper();
             var master = vesper.master;
@@ -61,7 +61,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J13_VoidItemsEmpowerVesperAndVoidFogPassesItBy()
+        public void VoidItemsEmpowerVesperAndVoidFogPassesItBy()
         {
             var vesper = Game.SpawnVesper();
             vesper.master.inventory.GiveItemPermanent(Item(ItemTier.VoidTier1), 1);
@@ -106,8 +106,8 @@ namespace VesperMod.Tests
         {
             var vesper = Game.SpawnVesper();
             var recalculations = 0;
-            void Count(CharacterBody body, RecalculateStatsAPI.StatHookEventArgs args) => recalculations += body == vesper ? 1 : 0;
-            RecalculateStatsAPI.GetStatCoefficients += Count;
+            void CountRecalculation(CharacterBody body, RecalculateStatsAPI.StatHookEventArgs args) => recalculations += body == vesper ? 1 : 0;
+            RecalculateStatsAPI.GetStatCoefficients += CountRecalculation;
             try
             {
                 // Each inventory change recalculates once; a buff write recalculates again.
@@ -118,7 +118,7 @@ namespace VesperMod.Tests
             }
             finally
             {
-                RecalculateStatsAPI.GetStatCoefficients -= Count;
+                RecalculateStatsAPI.GetStatCoefficients -= CountRecalculation;
             }
         }
 
@@ -142,17 +142,17 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J14_VesperBreaksApartAndAPlayersDeathImplodes()
+        public void VesperBreaksApartAndAPlayersDeathImplodes()
         {
             var vesper = Game.SpawnVesper(new Vector3(0f, 0f, 120f));
             var bystander = Game.SpawnMonster(new Vector3(4f, 0f, 120f));
             var boss = Game.SpawnMonster(new Vector3(-4f, 0f, 120f), boss: true);
-            var sounds = PointSoundManager.Emitted.Count;
+            var soundsBefore = PointSoundManager.Emitted.Count;
 
             vesper.healthComponent.Suicide(null, null, default);
 
             Assert.IsType<VesperDeath>(Game.State(vesper, "Body"));
-            Assert.Equal("Play_minorConstruct_death", PointSoundManager.Emitted[sounds].Sound);
+            Assert.Equal("Play_minorConstruct_death", PointSoundManager.Emitted[soundsBefore].Sound);
             var ragdoll = GameObject.Find("VesperRagdoll");
             Assert.Equal(6, ragdoll.GetComponentsInChildren<Rigidbody>().Length);
             Host.Step(170);

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace VesperMod.Tests
 {
-    /// <summary>The rules of ObjModel.Parse that the model job rests on.</summary>
+    /// <summary>The rules of ObjModel.Parse that the embedded model rests on.</summary>
     public class ObjModelTests
     {
         private const string Square = "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\n";

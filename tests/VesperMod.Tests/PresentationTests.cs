@@ -13,7 +13,7 @@ using Xunit;
 
 namespace VesperMod.Tests
 {
-    /// <summary>J15-J19: animation and footsteps, the menu look, sound banks, LookingGlass and debug logging.</summary>
+    /// <summary>Animation and footsteps, the menu look, sound banks, LookingGlass and debug logging.</summary>
     public class PresentationTests
     {
         public PresentationTests()
@@ -30,7 +30,7 @@ namespace VesperMod.Tests
         private static int Footfalls(CharacterBody body) => Util.Played.Count(p => p.Sound == "Play_treeBot_step" && p.Source == body.gameObject);
 
         [Fact]
-        public void J15_TheModelIsPosedAndItsFootfallsHeard()
+        public void TheModelIsPosedAndItsFootfallsHeard()
         {
             var vesper = Game.SpawnVesper(new Vector3(0f, 0f, -200f));
             var target = Game.SpawnMonster(new Vector3(0f, 0f, -160f));
@@ -110,7 +110,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J16_TheCharacterSelectDisplayWearsTheMenuMaterials()
+        public void TheCharacterSelectDisplayWearsTheMenuMaterials()
         {
             var display = UnityEngine.Object.Instantiate(VesperBodyFactory.DisplayPrefab);
             var vesper = Game.SpawnVesper(new Vector3(0f, 0f, -220f));
@@ -138,7 +138,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J17_TheBanksAreRequestedOnceAndAMissingOneWarns()
+        public void TheBanksAreRequestedOnceAndAMissingOneWarns()
         {
             Assert.Empty(AkBankManager.Requested);
             // This install of the game lacks the footstep bank.
@@ -153,7 +153,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J18_LookingGlassShowsVespersProcCoefficients()
+        public void LookingGlassShowsVespersProcCoefficients()
         {
             var table = LookingGlass.ItemStatsNameSpace.ProcCoefficientData.skills;
             Assert.True(LookingGlassCompat.Registered);
@@ -186,7 +186,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J19_DebugLinesAppearOnlyWithDebugLogging()
+        public void DebugLinesAppearOnlyWithDebugLogging()
         {
             var vesper = Game.SpawnVesper(new Vector3(0f, 0f, -260f));
             int DebugLines() => Game.Log.Count(l => l.Contains("[debug] ENTROPY"));

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace VesperMod.Tests
 {
-    /// <summary>J8-J11: the four skills, pressed on a spawned VESPER.</summary>
+    /// <summary>The four skills, pressed on a spawned VESPER.</summary>
     public class SkillTests
     {
         public SkillTests()
@@ -23,7 +23,7 @@ namespace VesperMod.Tests
             Assert.True((expected - actual).magnitude <= tolerance, $"expected {expected}, got {actual}");
 
         [Fact]
-        public void J8_ExpendShootsTheFirstEnemyInLineAndCursesVesper()
+        public void ExpendShootsTheFirstEnemyInLineAndCursesVesper()
         {
             using (Game.Setting(VesperConfig.DisorderNullifyChance, 1f))
             using (Game.Setting(VesperConfig.DisorderCollapseChance, 1f))
@@ -58,7 +58,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J9_DialateBlastsTheTrackedEnemyWithTheCurseAndClearsIt()
+        public void DialateBlastsTheTrackedEnemyWithTheCurseAndClearsIt()
         {
             var vesper = Game.SpawnVesper();
             var target = Game.SpawnMonster(new Vector3(0f, 0f, 10f));
@@ -127,11 +127,11 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J10_TunnelCarriesVesperAlongTheAimAndDisordersTheExit()
+        public void TunnelCarriesVesperAlongTheAimAndDisordersTheExit()
         {
             var vesper = Game.SpawnVesper();
             var atExit = Game.SpawnMonster(new Vector3(3f, 0f, 30f));
-            var left = Game.SpawnMonster(new Vector3(0f, 0f, -30f));
+            var behind = Game.SpawnMonster(new Vector3(0f, 0f, -30f));
             vesper.healthComponent.health = 100f;
             vesper.GetComponent<InputBankTest>().aimDirection = Vector3.forward;
             var model = vesper.GetComponent<ModelLocator>().modelTransform;
@@ -151,7 +151,7 @@ namespace VesperMod.Tests
             Assert.Equal(0, model.GetComponent<CharacterModel>().invisibilityCount);
             Assert.True(model.Find("MainHurtbox").gameObject.activeSelf);
             Assert.Equal(1, Game.Count(atExit, DLC1Content.Buffs.Fracture));
-            Assert.Equal(0, Game.Count(left, DLC1Content.Buffs.Fracture));
+            Assert.Equal(0, Game.Count(behind, DLC1Content.Buffs.Fracture));
             Assert.Equal(10, Game.Curse(vesper));
             // 10% of the max health that the new curse leaves.
             Assert.Equal(100f + Game.EditedBaseHealth / 1.1f * 0.1f, vesper.healthComponent.health, 3);
@@ -175,7 +175,7 @@ namespace VesperMod.Tests
         }
 
         [Fact]
-        public void J11_ForcefeedMarksAPointThenImplodesIt()
+        public void ForcefeedMarksAPointThenImplodesIt()
         {
             var vesper = Game.SpawnVesper();
             var left = Game.SpawnMonster(new Vector3(-2f, 0f, 15f));
